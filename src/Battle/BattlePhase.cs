@@ -1,0 +1,22 @@
+namespace LastReliquary.Battle
+{
+    /// <summary>
+    /// Numbered from zero in declared order.
+    /// </summary>
+    public enum BattlePhase
+    {
+        Idle,
+        Intro,
+        Fighting,
+        Ending,
+        Result
+    }
+
+    public enum SkillEffectShape
+    {
+        Slash,
+        Ring,
+        Rune,
+        Smoke
+    }
+}

@@ -1,0 +1,20 @@
+namespace LastReliquary.Rules
+{
+    /// <summary>
+    /// Numbered from zero in declared order.
+    /// </summary>
+    public enum BattleEventType
+    {
+        HeroHit,
+        EnemyHit,
+        HeroDodged,
+        Thorns,
+        HeroHealed,
+        ManaRestored,
+        SkillCast,
+        EnemyEnraged,
+        EnemyDied,
+        HeroDied,
+        ConsumableUsed
+    }
+}

@@ -1,0 +1,12 @@
+namespace LastReliquary.Rules
+{
+    /// <summary>
+    /// Revenant is the zero value, so it is also the default.
+    /// </summary>
+    public enum ClassId
+    {
+        Revenant,
+        Plaguebound,
+        Nightstalker
+    }
+}

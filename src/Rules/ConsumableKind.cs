@@ -1,0 +1,14 @@
+namespace LastReliquary.Rules
+{
+    /// <summary>
+    /// Numbered from zero in declared order.
+    /// </summary>
+    public enum ConsumableKind
+    {
+        HealInstant,
+        HealOverTime,
+        ManaInstant,
+        ManaOverTime,
+        ResetCooldowns
+    }
+}
