@@ -11,12 +11,4 @@ namespace LastReliquary.Battle
         Ending,
         Result
     }
-
-    public enum SkillEffectShape
-    {
-        Slash,
-        Ring,
-        Rune,
-        Smoke
-    }
 }

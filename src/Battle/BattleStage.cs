@@ -191,7 +191,7 @@ namespace LastReliquary.Battle
                             heroActor.PlayAttack();
                             AudioManager.Play(Sfx.Swing);
                         }
-                        AudioManager.Play(e.Crit ? Sfx.Crit : Sfx.HeroStrike);
+                        AudioManager.Play(e.Crit ? Sfx.Crit : Sfx.Hit);
                         foe.PlayHurt();
                         // A crit gets a trailing "!", so 42 shows as "42!". Crits and skill hits
                         // use the larger type.

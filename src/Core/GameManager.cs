@@ -98,7 +98,7 @@ namespace LastReliquary.Core
             Map = CryptMap.Create(worldRoot);
             // A placeholder floor so the title screen has a map; EnterTitle points the camera at
             // its start cell.
-            Map.Generate(seed: 1, floorInZone: 1, withShrine: false, withBoss: false, theme: null);
+            Map.Generate(seed: 1, floorInTier: 1, withShrine: false, portal: false, art: null);
             Memory = new FloorMemory();
             Memory.Reset(Map.Grid);
             FogOfWar.Create(worldRoot).Track(Memory);
@@ -1087,6 +1087,21 @@ namespace LastReliquary.Core
         }
 
         readonly List<MobController> battleMobs = new List<MobController>();
+
+        /// <summary>Touching a mob pulls it and the nearest others around it into one fight.</summary>
+        public void StartBattle(MobController mob)
+        {
+            if (State != GameState.Explore) return;
+            battleMobs.Clear();
+            battleMobs.AddRange(Floor.Gather(mob, mob.Feet, GroupRadius, 4));
+            var foes = new List<EnemyDef>();
+            foreach (var m in battleMobs) foes.Add(m.Def);
+            State = GameState.Battle;
+            AudioManager.Play(Sfx.BattleStart);
+            Battle.Begin(Hero, foes, Zone, CharacterArtLibrary.Get(Hero.Class.ArtId), OnBattleEnded);
+            if (ChallengeFloors > 0) Battle.Sim.EmpowerBosses(ChallengeFloors);
+            Cam.LookAt(Battle.CameraFocus, BattleViewHeightPx);
+        }
 
         void OnBattleEnded(BattleOutcome outcome, RewardSummary rewards)
         {

@@ -18,7 +18,8 @@ namespace LastReliquary.Core
         Shop,
         DemoEnd,
         ReturnToTown,
-        Vendor
+        Vendor,
+        Boot
     }
 
     public enum SaveOutcome

@@ -7,6 +7,7 @@ namespace LastReliquary.Rules
     {
         Revenant,
         Plaguebound,
-        Nightstalker
+        Nightstalker,
+        Duelist
     }
 }

@@ -86,7 +86,7 @@ namespace LastReliquary.UI
             Fill(new Rect(r.x + 1f, r.y + 1f, r.width - 2f, r.height - 2f), PanelColor);
         }
 
-        public static void Bar(Rect r, float fraction, Color fill, string text)
+        public static void Bar(Rect r, float fraction, Color fill, string text = null)
         {
             // Clamping keeps overfull or negative values, such as overhealed HP, inside the bar.
             fraction = Mathf.Clamp01(fraction);

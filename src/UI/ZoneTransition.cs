@@ -25,12 +25,12 @@ namespace LastReliquary.UI
 
         public bool Playing { get; private set; }
 
-        public void Play(string heading, string sub, Color color, Action onDark, Action onDone)
+        public void Play(string heading, string sub, Color color, Action action, Action onDone)
         {
             title = heading;
             subtitle = sub;
             tint = color;
-            atDark = onDark;
+            atDark = action;
             done = onDone;
             // Unscaled time keeps the transition running while Time.timeScale is 0.
             startedAt = Time.unscaledTime;

@@ -254,10 +254,10 @@ namespace LastReliquary.World
             Rect view = game.Cam.ViewRect;
             // Grid rows grow downward while world y grows upward, so the view's top edge gives the
             // first row. Both ranges are clamped to the grid.
-            int x0 = Mathf.Max(0, Mathf.FloorToInt(view.xMin / WalkGrid.Cell));
-            int x1 = Mathf.Min(grid.Width - 1, Mathf.CeilToInt(view.xMax / WalkGrid.Cell));
-            int y0 = Mathf.Max(0, Mathf.FloorToInt(-view.yMax / WalkGrid.Cell));
-            int y1 = Mathf.Min(grid.Height - 1, Mathf.CeilToInt(-view.yMin / WalkGrid.Cell));
+            int x0 = Mathf.Max(0, Mathf.FloorToInt(view.xMin / WalkGrid.CellSize));
+            int x1 = Mathf.Min(grid.Width - 1, Mathf.CeilToInt(view.xMax / WalkGrid.CellSize));
+            int y0 = Mathf.Max(0, Mathf.FloorToInt(-view.yMax / WalkGrid.CellSize));
+            int y1 = Mathf.Min(grid.Height - 1, Mathf.CeilToInt(-view.yMin / WalkGrid.CellSize));
 
             float rowY = height - 46f;
             GuiKit.Fill(new Rect(0, rowY - 2, width, 16), new Color(0, 0, 0, 0.55f));
@@ -287,8 +287,8 @@ namespace LastReliquary.World
             if (under.x < 0 || under.y < 0 || under.x >= grid.Width || under.y >= grid.Height) return;
 
             // Cell (x,y) spans world x*Cell to (x+1)*Cell, with its top edge at -y*Cell.
-            Vector2 lo = GuiKit.WorldToGui(cam, new Vector2(under.x * WalkGrid.Cell, -under.y * WalkGrid.Cell));
-            Vector2 hi = GuiKit.WorldToGui(cam, new Vector2((under.x + 1) * WalkGrid.Cell, -(under.y + 1) * WalkGrid.Cell));
+            Vector2 lo = GuiKit.WorldToGui(cam, new Vector2(under.x * WalkGrid.CellSize, -under.y * WalkGrid.CellSize));
+            Vector2 hi = GuiKit.WorldToGui(cam, new Vector2((under.x + 1) * WalkGrid.CellSize, -(under.y + 1) * WalkGrid.CellSize));
             Rect box = new Rect(lo.x, lo.y, hi.x - lo.x, hi.y - lo.y);
             Color ring = new Color(1f, 1f, 1f, 0.9f);
             GuiKit.Fill(new Rect(box.x, box.y, box.width, 1), ring);
@@ -311,8 +311,8 @@ namespace LastReliquary.World
                 // Ordered so that a drag in any direction yields a low corner and a high corner.
                 int lx = Mathf.Min(dragStart.x, under.x), hx = Mathf.Max(dragStart.x, under.x);
                 int ly = Mathf.Min(dragStart.y, under.y), hy = Mathf.Max(dragStart.y, under.y);
-                Vector2 a = GuiKit.WorldToGui(cam, new Vector2(lx * WalkGrid.Cell, -ly * WalkGrid.Cell));
-                Vector2 b = GuiKit.WorldToGui(cam, new Vector2((hx + 1) * WalkGrid.Cell, -(hy + 1) * WalkGrid.Cell));
+                Vector2 a = GuiKit.WorldToGui(cam, new Vector2(lx * WalkGrid.CellSize, -ly * WalkGrid.CellSize));
+                Vector2 b = GuiKit.WorldToGui(cam, new Vector2((hx + 1) * WalkGrid.CellSize, -(hy + 1) * WalkGrid.CellSize));
                 GuiKit.Fill(new Rect(a.x, a.y, b.x - a.x, b.y - a.y), new Color(1f, 1f, 1f, 0.25f));
                 // A sweep from C4 back to A1 is named A1:C4. A single cell has no colon.
                 string named = lx == hx && ly == hy ? CellName(lx, ly) : $"{CellName(lx, ly)}:{CellName(hx, hy)}";
@@ -339,7 +339,7 @@ namespace LastReliquary.World
         {
             if (game.Player == null) return;
             Rect box = PlayerFootprint.BoundsAt(game.Player.Feet);
-            const float cell = WalkGrid.Cell;
+            const float cell = WalkGrid.CellSize;
             // Upper bounds take the ceiling minus one, so a box ending exactly on a cell edge does
             // not claim the next cell. With a cell of 1, a span from 2.0 to 4.0 covers cells 2 and
             // 3.
@@ -382,7 +382,7 @@ namespace LastReliquary.World
                 // Pivot at its corner with the world origin as that corner, so
                 // cell (x,y) lands at (x,y) in world units with no offset maths.
                 sr.sprite = Sprite.Create(texture, new Rect(0, 0, w, h), new Vector2(0, 1),
-                                          PixelsPerCell / WalkGrid.Cell);
+                                          PixelsPerCell / WalkGrid.CellSize);
                 // Set in world space, so the grid's corner stays on the origin wherever the parent
                 // sits.
                 transform.position = Vector3.zero;

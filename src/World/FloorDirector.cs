@@ -227,7 +227,7 @@ namespace LastReliquary.World
 
             Vector2Int origin = grid.WorldToCell(bossAt);
             // Rounded up so the scanned square reaches the full five units.
-            int radius = Mathf.CeilToInt(ChallengeMaxDistance / WalkGrid.Cell);
+            int radius = Mathf.CeilToInt(ChallengeMaxDistance / WalkGrid.CellSize);
 
             Vector2 best = bossAt;
             float bestScore = float.MinValue;
