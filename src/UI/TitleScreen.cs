@@ -680,7 +680,7 @@ namespace LastReliquary.UI
                 busy = null;
                 if (reply == null) { notice = error; return; }
                 // An occupied slot asks first; agreeing repeats the request with force set.
-                if (reply.status == "occupied")
+                if (reply.status == "in_use")
                 {
                     AskTakeOver(reply.device, () => OpenOnline(slot, force: true));
                     return;
@@ -703,7 +703,7 @@ namespace LastReliquary.UI
             {
                 busy = null;
                 if (reply == null) { notice = error; return; }
-                if (reply.status == "occupied")
+                if (reply.status == "in_use")
                 {
                     AskTakeOver(reply.device, () => StartOnline(classId, slot, name, force: true));
                     return;
@@ -723,7 +723,7 @@ namespace LastReliquary.UI
                 busy = null;
                 // Occupied is checked before the null-status failure. The device name comes from
                 // the last slot list, since this reply carries none.
-                if (status == "occupied")
+                if (status == "in_use")
                 {
                     AskTakeOver(occupiedBy[slot], () => DeleteOnline(slot, force: true));
                     return;

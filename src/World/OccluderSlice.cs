@@ -46,5 +46,25 @@ namespace LastReliquary.World
             target = hero;
             slices = occluders;
         }
+
+        /// <summary>
+        /// Slices that overlap the hero's body and sort in front of it fade towards FadedAlpha;
+        /// the others return to opaque.
+        /// </summary>
+        void LateUpdate()
+        {
+            if (target == null || slices == null) return;
+            Vector2 feet = target.position;
+            var body = new Rect(feet.x - BodyHalfWidth, feet.y - FeetMargin, BodyHalfWidth * 2f, BodyHeight + FeetMargin);
+            int heroOrder = DepthSorter.OrderForWorldY(feet.y);
+            foreach (var slice in slices)
+            {
+                float goal = slice.WorldBounds.Overlaps(body) && slice.Order > heroOrder ? FadedAlpha : 1f;
+                slice.Alpha = Mathf.MoveTowards(slice.Alpha, goal, FadeSpeed * Time.deltaTime);
+                var color = slice.Renderer.color;
+                color.a = slice.Alpha;
+                slice.Renderer.color = color;
+            }
+        }
     }
 }
