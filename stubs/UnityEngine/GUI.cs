@@ -25,7 +25,8 @@ namespace UnityEngine
         public int button { get; set; }
         public int clickCount { get; set; }
         public Vector2 delta { get; set; }
-        internal Vector2 screenMouse;
+        /// <summary>Where the mouse is on the screen (top-left origin); the host sets it.</summary>
+        public Vector2 screenMouse;
         /// <summary>The mouse in the GUI space in force: GUI.matrix, groups and scroll views undone.</summary>
         public Vector2 mousePosition { get => GUI.ToLocal(screenMouse); set => screenMouse = GUI.ToScreen(value); }
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
