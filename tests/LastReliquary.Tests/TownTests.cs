@@ -15,6 +15,7 @@ namespace LastReliquary.Tests
         static readonly string[] ToArmorer = { "hold D 1.9", "hold S 0.4" };
         static readonly string[] ToApothecary = { "hold A 1.5", "hold S 3.4" };
 
+        // Sessions that end without "quit" leave only the saves the game wrote by itself.
         static string[] Script(params object[] parts) =>
             parts.SelectMany(p => p is string s ? new[] { s } : (string[])p).ToArray();
 
@@ -79,7 +80,7 @@ namespace LastReliquary.Tests
                 var stock = Save(game)["townStock"]["vendors"].AsArray().First(v => (string)v["vendor"] == "armorer")["items"].AsArray();
 
                 EditHero(game, hero => hero["gold"] = 100);
-                var output = game.Play(Script(LoadRun, ToArmorer, "key E", "click 110 166", "screen", "click Buy (", "screen", "key Escape", "screen", "quit"));
+                var output = game.Play(Script(LoadRun, ToArmorer, "key E", "click 110 166", "screen", "click Buy (", "screen", "key Escape", "screen"));
                 string ware = Screen(output, 0);
                 Assert.Contains("ARMORER", ware);
                 int price = int.Parse(Regex.Match(ware, @"Price: (\d+) gold").Groups[1].Value);
@@ -107,7 +108,7 @@ namespace LastReliquary.Tests
                 });
                 // Draught 12g, tonic 16g: Buy 5 draughts takes 2 (room), Buy 5 tonics 4 (gold), Buy 1 tonic none.
                 var output = game.Play(Script(LoadRun, ToApothecary, "key E", "screen",
-                    "click 727 137", "click 727 211", "click 649 211", "screen", "quit"));
+                    "click 727 137", "click 727 211", "click 649 211", "screen"));
                 string after = Screen(output, 1);
                 Assert.Contains("Carrying 10 / 10", after);
                 Assert.Contains("Carrying 4 / 10", after);
@@ -126,7 +127,7 @@ namespace LastReliquary.Tests
         {
             using (var game = new GameHost())
             {
-                var output = game.Play(Script(NewRun, "hold W 1.2", "wait 1", "screen", "wait 3", "screen", "quit"));
+                var output = game.Play(Script(NewRun, "hold W 1.2", "wait 1", "screen", "wait 3", "screen"));
                 Assert.Contains("label \"Crypt\"", Screen(output, 0));
                 Assert.Contains("label \"Floor 1\"", Screen(output, 0));
                 Assert.Contains("You step through the portal. Crypt - Floor 1.", Screen(output, 1));
