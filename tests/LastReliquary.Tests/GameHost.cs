@@ -23,6 +23,8 @@ namespace LastReliquary.Tests
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
             start.Environment["XDG_DATA_HOME"] = DataHome;
+            // With no Documents folder in HOME, the game keeps its saves in the data folder too.
+            start.Environment["HOME"] = DataHome;
             using (var process = Process.Start(start))
             {
                 var errors = process.StandardError.ReadToEndAsync();
