@@ -170,6 +170,7 @@ namespace LastReliquary.World
             roster[mob.SaveId].killed = true;
             mobs.Remove(mob);
             if (mob == boss) boss = null;
+            mob.gameObject.SetActive(false);
             Destroy(mob.gameObject);
         }
 
