@@ -55,7 +55,7 @@ namespace LastReliquary.UI
                 AudioManager.Play(Sfx.UiClick);
                 // Opens the page in the system browser; the panel stays open and the game keeps
                 // running.
-                Application.OpenURL("https://www.fullgame.example");
+                Application.OpenURL(Demo.FullGameUrl);
             }
 
             buttonY += 38f;

@@ -27,7 +27,7 @@ namespace LastReliquary.World
         private PlayerController player;
         private MobController boss;
         /// <summary>
-        /// Set while the player stands on the stairs with the boss alive, so the warning plays once
+        /// Set while the player stands on the stairs, so the warning or the way down plays once
         /// per visit.
         /// </summary>
         private bool warnedAtExit;
@@ -209,7 +209,9 @@ namespace LastReliquary.World
                 return;
             }
 
-            game.Descend();
+            // Once per visit too, so a panel closed on the stairs (the demo's end) stays closed.
+            if (!warnedAtExit) game.Descend();
+            warnedAtExit = true;
         }
 
         /// <summary>

@@ -192,7 +192,7 @@ namespace LastReliquary.World
             transform.position = new Vector3(current.x, current.y, 0f);
             // A zero component counts as front and as left.
             bool front = step.y <= 0f;
-            bool left = step.x >= 0f;
+            bool left = step.x <= 0f;
             anim.SetFacing(front ? (left ? Facing.FrontLeft : Facing.FrontRight)
                 : (left ? Facing.BackLeft : Facing.BackRight));
             anim.Play(AnimKind.Walk, true);
