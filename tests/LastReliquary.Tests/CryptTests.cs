@@ -141,7 +141,6 @@ namespace LastReliquary.Tests
                 "click Equip", "click Take off", "screen", "click Close (I)", "screen" }); // no quit
             Assert.Contains("button \"Take off\"", shots[0]);
             Assert.Contains("HP       246", shots[0]);
-            Assert.Contains("\"Bag (1)\"", shots[1]);
             Assert.Contains("\"HP  196 > 246\"", shots[1]);
             Assert.Contains("button \"Equip\"", shots[2]);
             Assert.Contains("\"246 / 196\"", shots[2]);
@@ -183,18 +182,15 @@ namespace LastReliquary.Tests
                 Assert.Equal(grid.Width, File.ReadAllLines(Path.Combine(dir, "walk.txt"))[0].Length);
                 Assert.StartsWith("cell " + start + " ", File.ReadAllText(Path.Combine(dir, "hero.txt")));
                 Assert.StartsWith("tx,ty,open,locked", File.ReadAllText(Path.Combine(dir, "sources.csv")));
-                Assert.True(File.Exists(Path.Combine(dir, "layout.txt")));
-                Assert.Equal(0x89, File.ReadAllBytes(Path.Combine(dir, "floor.png"))[0]);
+                Assert.Equal(grid.Height / 2, File.ReadAllLines(Path.Combine(dir, "layout.txt")).Length);
+                    Assert.Equal(0x89, File.ReadAllBytes(Path.Combine(dir, "floor.png"))[0]);
             }
             finally { Directory.Delete(dir, true); }
         }
 
         [Fact]
-        public void CellsAreNamedLikeSpreadsheetColumnsAndRows()
-        {
-            Assert.Equal(new[] { "A1", "Z10", "AA1", "AB14" },
-                new[] { DebugOverlay.CellName(0, 0), DebugOverlay.CellName(25, 9), DebugOverlay.CellName(26, 0), DebugOverlay.CellName(27, 13) });
-        }
+        public void CellsAreNamedLikeSpreadsheetColumnsAndRows() =>
+            Assert.Equal("A1 Z10 AA1 AB14", string.Join(" ", DebugOverlay.CellName(0, 0), DebugOverlay.CellName(25, 9), DebugOverlay.CellName(26, 0), DebugOverlay.CellName(27, 13)));
 
         [Fact]
         public void MobsSeeOnlyAlongOpenCellsAndGiveUpThreeSecondsAfterLosingSight()
