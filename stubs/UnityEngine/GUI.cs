@@ -29,8 +29,6 @@ namespace UnityEngine
         public Vector2 screenMouse;
         /// <summary>The mouse in the GUI space in force: GUI.matrix, groups and scroll views undone.</summary>
         public Vector2 mousePosition { get => GUI.ToLocal(screenMouse); set => screenMouse = GUI.ToScreen(value); }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
     }
 
@@ -85,9 +83,6 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
         public TextClipping clipping { get; set; }
-        public Vector2 contentOffset { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -101,8 +96,7 @@ namespace UnityEngine
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
             overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; contentOffset = other.contentOffset;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
         }
 
         private float Size => fontSize > 0 ? fontSize : 13f;
@@ -152,8 +146,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
 
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
@@ -169,8 +161,6 @@ namespace UnityEngine
     {
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static string tooltip { get; set; } = "";
@@ -237,8 +227,6 @@ namespace UnityEngine
             Record("label", r, content.text);
             if (!string.IsNullOrEmpty(content.tooltip) && Hit(r)) tooltip = content.tooltip;
         }
-        public static void Box(Rect r, string text) => Record("label", r, text);
-        public static void Box(Rect r, string text, GUIStyle style) => Record("label", r, text);
 
         public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
         public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
@@ -308,7 +296,6 @@ namespace UnityEngine
 
         public static void SetNextControlName(string name) { nextControlName = name; }
         public static string GetNameOfFocusedControl() => focusedName != null && !focusedName.StartsWith("field@") ? focusedName : "";
-        public static void FocusControl(string name) { focusedName = name; }
 
         public static void DrawTexture(Rect r, Texture image) { }
         public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { }

@@ -36,12 +36,6 @@ namespace UnityEngine
 
         private Color32[] Readable => pixels ?? throw new InvalidOperationException("Texture '" + name + "' is not readable.");
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Clamp(x, 0, width - 1);
-            y = Math.Clamp(y, 0, height - 1);
-            return Readable[y * width + x];
-        }
         public void SetPixel(int x, int y, Color c)
         {
             if (x >= 0 && y >= 0 && x < width && y < height) Readable[y * width + x] = c;
@@ -190,10 +184,9 @@ namespace UnityEngine
         internal static void Rebuilt(Font f) => textureRebuilt?.Invoke(f);
     }
 
-    public sealed class AudioClip : Object
-    {
-        public float length { get; set; }
-    }
+
+
+    public sealed class AudioClip : Object { }
 
     /// <summary>Audio is a device: the source holds its values and plays nothing.</summary>
     public sealed class AudioSource : Behaviour
@@ -207,7 +200,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = clip != null; }
         public void Stop() { isPlaying = false; }
-        public void Pause() { isPlaying = false; }
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
     }

@@ -16,7 +16,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
@@ -159,7 +158,6 @@ namespace UnityEngine
         public static int GetInt(string key, int fallback = 0) =>
             Values.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : fallback;
         public static void SetFloat(string key, float value) { Values[key] = value.ToString("R", CultureInfo.InvariantCulture); Save(); }
-        public static void SetInt(string key, int value) { Values[key] = value.ToString(CultureInfo.InvariantCulture); Save(); }
         public static void Save() { File.WriteAllText(FilePath, JsonSerializer.Serialize(Values)); }
     }
 
@@ -183,11 +181,6 @@ namespace UnityEngine
             var node = JsonNode.Parse(json);
             if (!(node is JsonObject)) throw new ArgumentException("JSON parse error: not an object.");
             return (T)FromNode(node, typeof(T));
-        }
-
-        public static void FromJsonOverwrite(string json, object target)
-        {
-            if (JsonNode.Parse(json) is JsonObject obj) Fill(obj, target);
         }
 
         private static IEnumerable<FieldInfo> Fields(Type type)
