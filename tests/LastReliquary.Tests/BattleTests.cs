@@ -29,7 +29,7 @@ namespace LastReliquary.Tests
         {
             var save = JsonNode.Parse(Crypt.Value);
             var floor = save["floor"];
-            var at = floor["monsters"][0]["position"];
+            var at = floor["playerPosition"];   // the start cell, mid-room, clear of walls
             float x = (float)at["x"], y = (float)at["y"];
             var mobs = new JsonArray();
             for (int i = 0; i < foes.Length; i++)
