@@ -190,7 +190,7 @@ namespace UnityEngine
             foreach (var t in chain)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsInitOnly && !f.IsPublic) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly && !f.IsPublic) continue;
                     if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) yield return f;
                 }
         }
