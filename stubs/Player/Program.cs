@@ -56,7 +56,9 @@ namespace Player
                 case "click": Click(rest); break;
                 case "type": Type(rest); break;
                 case "screen": PrintScreen(); break;
-                case "quit": Application.Quit(); Frames(1); break;
+                // A handler may hold the quit back (an online run sends its last save first) and
+                // quit again when done, so frames run on until it goes through, as Unity's do.
+                case "quit": Application.Quit(); Frames(60 * 60); break;
                 default: output.WriteLine("unknown command: " + line); break;
             }
             output.Flush();

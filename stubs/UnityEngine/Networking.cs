@@ -31,7 +31,9 @@ namespace UnityEngine.Networking
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal Task task;
-        public override bool isDone { get => task.IsCompleted; internal set { } }
+        // The host runs frames faster than real time, so a request lands by the next frame, as one
+        // to a near server does in Unity.
+        public override bool isDone { get => ((IAsyncResult)task).AsyncWaitHandle.WaitOne(); internal set { } }
     }
 
     public sealed class UnityWebRequest : IDisposable

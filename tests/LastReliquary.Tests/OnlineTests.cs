@@ -1,0 +1,389 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace LastReliquary.Tests
+{
+    /// <summary>The online jobs, played through the host against the server stand-in.</summary>
+    public class OnlineTests
+    {
+        private const string Api = "/api/v1/desktop/";
+        private static readonly string[] SignIn =
+            { "click Online account", "click 500 150", "type hero@example.com", "click 500 185", "type secret", "key Return", "wait 0.1" };
+
+        private static string[] NewRun(int card, params string[] more) =>
+            Join(new[] { "click New game", "click Online", "wait 0.1", "click " + (265 + 216 * card) + " 250", "click Begin as Revenant", "wait 0.1" }, more);
+
+        private static string[] Join(params string[][] parts) { var all = new List<string>(); foreach (var p in parts) all.AddRange(p); return all.ToArray(); }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static void PointAt(GameHost game, string url) => File.WriteAllText(Path.Combine(game.SaveFolder, "online-server.txt"), url + "\n");
+
+        /// <summary>The server stand-in in its own process; its request log is what it printed to stderr.</summary>
+        private sealed class Server : IDisposable
+        {
+            private static readonly HttpClient http = new HttpClient();
+            private readonly Process process;
+            private readonly StringBuilder log = new StringBuilder();
+            public readonly int Port = FreePort();
+            public string Url => "http://127.0.0.1:" + Port;
+
+            public Server(params string[] extra)
+            {
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                foreach (var a in Join(new[] { Path.Combine(AppContext.BaseDirectory, "GameServer.dll"), Port.ToString(), "hero@example.com", "secret" }, extra))
+                    start.ArgumentList.Add(a);
+                process = Process.Start(start);
+                process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+                process.BeginErrorReadLine();
+                Assert.StartsWith("listening on", process.StandardOutput.ReadLine());
+            }
+
+            public int Count(string request) { lock (log) return Regex.Matches(log.ToString(), Regex.Escape(request)).Count; }
+
+            public JsonElement Post(string path, string token, string json)
+            {
+                var message = new HttpRequestMessage(HttpMethod.Post, Url + Api + path) { Content = new StringContent(json) };
+                if (token != null) message.Headers.Add("Authorization", "Bearer " + token);
+                return JsonDocument.Parse(http.Send(message).Content.ReadAsStringAsync().Result).RootElement;
+            }
+
+            public string Get(string url, string token = null)
+            {
+                var message = new HttpRequestMessage(HttpMethod.Get, url);
+                if (token != null) message.Headers.Add("Authorization", "Bearer " + token);
+                return http.Send(message).Content.ReadAsStringAsync().Result;
+            }
+
+            public string Login() => Post("login", null, "{\"email\":\"hero@example.com\",\"password\":\"secret\"}").GetProperty("token").GetString();
+
+            /// <summary>Another device: signs in and takes slot N, then saves SAVE there if given.</summary>
+            public string TakeSlot(int slot, string save = null)
+            {
+                string token = Login();
+                string lockToken = Post("slots/" + slot + "/acquire", token, "{\"device\":\"OtherPC\",\"force\":true}").GetProperty("lockToken").GetString();
+                if (save != null) Post("slots/" + slot + "/save", token, JsonSerializer.Serialize(new { lockToken, saveData = save }));
+                return token;
+            }
+
+            public void Dispose() { try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { } }
+        }
+
+        /// <summary>The host kept running, so the server can act between commands; each call ends with a screen.</summary>
+        private sealed class Live : IDisposable
+        {
+            private readonly Process process;
+
+            public Live(GameHost game)
+            {
+                var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\"")
+                { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                start.Environment["XDG_DATA_HOME"] = game.DataHome;
+                process = Process.Start(start);
+                process.ErrorDataReceived += (_, e) => { };
+                process.BeginErrorReadLine();
+            }
+
+            public string Do(params string[] commands)
+            {
+                foreach (var c in commands) process.StandardInput.WriteLine(c);
+                process.StandardInput.WriteLine("screen");
+                process.StandardInput.Flush();
+                var text = new StringBuilder();
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null && line != "--- end ---") text.AppendLine(line);
+                return text.ToString();
+            }
+
+            public void Dispose()
+            {
+                process.StandardInput.WriteLine("quit");
+                process.StandardInput.Close();
+                if (!process.WaitForExit(60000)) process.Kill(true);
+                process.Dispose();
+            }
+        }
+
+        /// <summary>A TCP relay to the server that the test can shut, so the server can't be reached for a while.</summary>
+        private sealed class Gate
+        {
+            private readonly int target;
+            private readonly List<TcpClient> open = new List<TcpClient>();
+            private TcpListener listener;
+            public readonly int Port = FreePort();
+            public string Url => "http://127.0.0.1:" + Port;
+
+            public Gate(int target) { this.target = target; Open(); }
+
+            public void Open()
+            {
+                var l = listener = new TcpListener(IPAddress.Loopback, Port);
+                l.Start();
+                Task.Run(async () =>
+                {
+                    try { while (true) Relay(await l.AcceptTcpClientAsync()); }
+                    catch (Exception) { /* shut */ }
+                });
+            }
+
+            private void Relay(TcpClient a)
+            {
+                var b = new TcpClient("127.0.0.1", target);
+                lock (open) { open.Add(a); open.Add(b); }
+                Task.WhenAny(a.GetStream().CopyToAsync(b.GetStream()), b.GetStream().CopyToAsync(a.GetStream()))
+                    .ContinueWith(_ => { a.Close(); b.Close(); });
+            }
+
+            public void Shut()
+            {
+                listener.Stop();
+                lock (open) { foreach (var c in open) c.Close(); open.Clear(); }
+            }
+        }
+
+        [Fact]
+        public void PasswordSignInThenSignOut()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                var screen = game.Play(Join(SignIn, new[] { "screen", "click Online account", "screen", "click Sign out", "wait 0.1", "screen" }));
+                Assert.Contains("\"Signed in as hero@example.com.\"", screen);
+                Assert.Contains("\"Signed in as hero@example.com.\\nOnline slots are saved", screen);
+                Assert.Contains("button \"Sign in with browser\"", screen.Substring(screen.LastIndexOf("--- screen")));
+                Assert.Equal(1, server.Count("POST " + Api + "logout -> 200"));
+                Assert.False(File.Exists(Path.Combine(game.SaveFolder, "online-account.json")));
+            }
+        }
+
+        [Fact]
+        public void BrowserSignInIsApprovedByOpeningTheLink()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                using (var live = new Live(game))
+                {
+                    var screen = live.Do("click Online account", "click Sign in with browser", "wait 0.1");
+                    string url = Regex.Match(screen, "open URL: (\\S+/link/([A-Z0-9]+))").Groups[1].Value;
+                    Assert.Contains("label \"" + url.Substring(url.LastIndexOf('/') + 1) + "\"", screen);
+                    Assert.Contains("Waiting for the browser", screen);
+                    Assert.StartsWith("Approved", server.Get(url));
+                    Assert.Contains("\"Signed in as hero@example.com.\"", live.Do("wait 4"));
+                }
+            }
+        }
+
+        [Fact]
+        public void SignInErrorsShowOnTheAccountScreen()
+        {
+            using (var server = new Server("--link-seconds", "0"))
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                var screens = game.Play("click Online account", "click Sign in", "screen",
+                    "click 500 150", "type hero@example.com", "click 500 185", "type wrong", "click Sign in", "wait 0.1", "screen",
+                    "click Sign in with browser", "wait 4", "screen").Split("--- end ---");
+                Assert.Contains("\"Enter your email and password.\"", screens[0]);
+                Assert.Contains("\"Wrong email or password.\"", screens[1]);
+                Assert.Contains("\"That code expired. Start the browser sign-in again.\"", screens[2]);
+            }
+        }
+
+        [Fact]
+        public void OnlineSlotsNeedSignInThenShowTheServersSlots()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                server.TakeSlot(1, "{\"zone\":3,\"hero\":{\"name\":\"Ada\",\"level\":2,\"gold\":40}}");
+                var screens = game.Play("click Load game", "click Online", "screen", "click Sign in", "click 500 150", "type hero@example.com",
+                    "click 500 185", "type secret", "key Return", "wait 0.1", "screen").Split("--- end ---");
+                Assert.Contains("Sign in with your The Last Reliquary website account", screens[0]);
+                Assert.Contains("button \"Sign in\"", screens[0]);
+                Assert.Contains("\"Ada\\nClass: Revenant\\nLevel: 2\\nGold: 40\\nZone: Crypt\\nFloor: 3\\nOpen on OtherPC\"", screens[1]);
+                Assert.Equal(2, Regex.Matches(screens[1], "\"\\\\n\\\\nEmpty\"").Count);
+            }
+        }
+
+        [Fact]
+        public void OnlineSlotsSayWhenTheServerCantBeReached()
+        {
+            var server = new Server();
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                using (var live = new Live(game))
+                {
+                    live.Do(SignIn);
+                    server.Dispose();
+                    var screen = live.Do("click Load game", "click Online", "wait 0.1", "click Try again", "wait 0.1");
+                    Assert.Contains("\"Can't reach " + server.Url + ". Check your connection.\"", screen);
+                    Assert.Contains("button \"Try again\"", screen);
+                }
+            }
+        }
+
+        [Fact]
+        public void NewOnlineGameSavesToTheServerRetriesAndBeats()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                var gate = new Gate(server.Port);
+                PointAt(game, gate.Url);
+                using (var live = new Live(game))
+                {
+                    live.Do(SignIn);
+                    Assert.Contains("Welcome to town.", live.Do(NewRun(0)));
+                    Assert.Equal(1, server.Count("slots/0/acquire -> 200"));
+                    Assert.Equal(1, server.Count("slots/0/save -> 200"));
+                    gate.Shut();
+                    live.Do("key I", "click Close (I)", "wait 1");
+                    gate.Open();
+                    live.Do("wait 3");
+                    Assert.Equal(1, server.Count("slots/0/save -> 200"));
+                    live.Do("wait 2");
+                    Assert.Equal(2, server.Count("slots/0/save -> 200"));
+                    Assert.Equal(0, server.Count("heartbeat"));
+                    live.Do("wait 5");
+                    Assert.Equal(1, server.Count("slots/0/heartbeat -> 200"));
+                }
+                gate.Shut();
+            }
+        }
+
+        [Fact]
+        public void TakeOverWorksForLoadNewGameAndDelete()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                using (var live = new Live(game))
+                {
+                    string[] leave = { "key Escape", "click Save and quit to menu", "wait 0.1" };
+                    string[] pick = { "click Online", "wait 0.1", "click 265 250" };
+                    live.Do(Join(SignIn, NewRun(0), leave));
+                    server.TakeSlot(0);
+                    var screen = live.Do(Join(new[] { "click Load game" }, pick, new[] { "click Load", "wait 0.1" }));
+                    Assert.Contains("Open on OtherPC", screen);
+                    Assert.Contains("\"This hero is open on OtherPC right now.\\n\\nTake it over? That computer stops saving it.\"", screen);
+                    Assert.Contains("Welcome back. Town.", live.Do("click Take over", "wait 0.1"));
+                    live.Do(leave);
+                    server.TakeSlot(0);
+                    live.Do(Join(new[] { "click New game" }, pick, new[] { "click Replace", "click Begin as Plaguebound", "wait 0.1" }));
+                    Assert.Contains("Plaguebound Lv 1", live.Do("click Take over", "wait 0.1"));
+                    live.Do(leave);
+                    server.TakeSlot(0);
+                    live.Do(Join(new[] { "click Load game" }, pick, new[] { "click Delete", "click Delete", "wait 0.1" }));
+                    Assert.Contains("No saved runs online yet.", live.Do("click Take over", "wait 0.1"));
+                    Assert.Equal(2, server.Count("slots/0/delete -> 200"));
+                }
+            }
+        }
+
+        [Fact]
+        public void LosingTheLockOrTheSignInReturnsToTheTitle()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                using (var live = new Live(game))
+                {
+                    live.Do(Join(SignIn, NewRun(0)));
+                    server.TakeSlot(0);
+                    var screen = live.Do("wait 10.5");
+                    Assert.Contains("\"This hero was opened on another computer, so this one stopped saving it.\"", screen);
+                    Assert.Contains("button \"New game\"", screen);
+                    Assert.Equal(1, server.Count("slots/0/save -> 200"));
+
+                    live.Do(NewRun(1));
+                    var account = File.ReadAllText(Path.Combine(game.SaveFolder, "online-account.json"));
+                    server.Post("logout", JsonDocument.Parse(account).RootElement.GetProperty("token").GetString(), "{}");
+                    screen = live.Do("wait 10.5");
+                    Assert.Contains("\"You were signed out, so this hero stopped saving. Sign in again to keep playing online.\"", screen);
+                    Assert.Contains("Not signed in", screen);
+                }
+            }
+        }
+
+        [Fact]
+        public void LeavingAnOnlineRunSendsTheLastSaveAndReleases()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                var screen = game.Play(Join(SignIn, NewRun(0, "key Escape", "click Save and quit to menu", "wait 0.1", "screen"),
+                    NewRun(1, "quit")));
+                Assert.Contains("button \"New game\"", screen);
+                foreach (int slot in new[] { 0, 1 })
+                {
+                    Assert.Equal(2, server.Count("slots/" + slot + "/save -> 200"));
+                    Assert.Equal(1, server.Count("slots/" + slot + "/release -> 200"));
+                }
+                var slots = JsonDocument.Parse(server.Get(server.Url + Api + "slots", server.Login())).RootElement.GetProperty("slots");
+                Assert.False(slots[0].GetProperty("inUse").GetBoolean() || slots[1].GetProperty("inUse").GetBoolean());
+            }
+        }
+
+        [Fact]
+        public void LeavingWhileTheServerIsDownSaysTheLastSaveWasLost()
+        {
+            var server = new Server();
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                using (var live = new Live(game))
+                {
+                    live.Do(Join(SignIn, NewRun(0)));
+                    server.Dispose();
+                    Assert.Contains("Saving your online run", live.Do("key Escape", "click Save and quit to menu", "wait 1"));
+                    Assert.Contains("\"Couldn't reach the server: the last few moments of that run weren't saved online.\"", live.Do("wait 9"));
+                }
+            }
+        }
+
+        [Fact]
+        public void OnlineLoadRefusesSavesBeyondTheDemoOrUnreadable()
+        {
+            using (var server = new Server())
+            using (var game = new GameHost())
+            {
+                PointAt(game, server.Url);
+                server.TakeSlot(0, "{\"zone\":12,\"hero\":{\"name\":\"Ada\"}}");
+                server.TakeSlot(1, "not json");
+                var screens = game.Play(Join(SignIn, new[] { "click Load game", "click Online", "wait 0.1", "click 265 250", "click Load", "wait 0.1", "screen",
+                    "click 481 250", "click Load", "wait 0.1", "click Take over", "wait 0.1", "screen" })).Split("--- end ---");
+                Assert.Contains("Beyond the demo", screens[0]);
+                Assert.Contains("\"This hero has been further than the demo reaches. Continue them in the full game.\"", screens[0]);
+                Assert.Contains("Unreadable save", screens[1]);
+                Assert.Contains("\"This online save could not be read.\"", screens[1]);
+                Assert.Equal(1, server.Count("slots/0/acquire -> 200"));
+                Assert.Equal(1, server.Count("slots/1/release -> 200"));
+            }
+        }
+    }
+}
