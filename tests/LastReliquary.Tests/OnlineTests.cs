@@ -24,7 +24,7 @@ namespace LastReliquary.Tests
         private static string[] NewRun(int card, params string[] more) =>
             Join(new[] { "click New game", "click Online", "wait 0.1", "click " + (265 + 216 * card) + " 250", "click Begin as Revenant", "wait 0.1" }, more);
 
-        private static string[] Join(params string[][] parts) { var all = new List<string>(); foreach (var p in parts) all.AddRange(p); return all.ToArray(); }
+        private static string[] Join(params string[][] parts) => parts.SelectMany(p => p).ToArray();
 
         private static int FreePort()
         {
@@ -169,8 +169,8 @@ namespace LastReliquary.Tests
             Online((server, game) =>
             {
                 var screen = game.Play(Join(SignIn, new[] { "screen", "click Online account", "screen", "click Sign out", "wait 0.1", "screen" }));
-                Assert.Contains("\"Signed in as hero@example.com.\"", screen);
-                Assert.Contains("\"Signed in as hero@example.com.\\nOnline slots are saved", screen);
+                Assert.Contains("\"Signed in as " + Hero + ".\"", screen);
+                Assert.Contains("\"Signed in as " + Hero + ".\\nOnline slots are saved", screen);
                 Assert.Contains("button \"Sign in with browser\"", screen.Substring(screen.LastIndexOf("--- screen")));
                 Assert.Equal(1, server.Count("logout -> 200"));
                 Assert.False(File.Exists(Path.Combine(game.SaveFolder, "online-account.json")));
