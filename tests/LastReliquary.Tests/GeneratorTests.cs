@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using LastReliquary.World;
 using UnityEngine;
 using Xunit;
@@ -30,6 +33,35 @@ namespace LastReliquary.Tests
         }
 
         private static string[] Rows(CryptLevel level) => level.WalkText.Replace("\r", "").Trim('\n').Split('\n');
+
+        /// <summary>The walk map of the floor slot 1 loads onto, from the debug overlay's dump (F3).</summary>
+        private static string LoadedWalk(GameHost game, int zone)
+        {
+            var path = Path.Combine(game.SaveFolder, "last-reliquary-save-1.json");
+            var save = JsonNode.Parse(File.ReadAllText(path));
+            save["zone"] = zone;
+            save.AsObject().Remove("floor");
+            File.WriteAllText(path, save.ToJsonString());
+            var shot = game.Play("click Load game", "click 265 250", "click Load", "wait 0.5", "key F3", "screen", "quit");
+            var dir = Regex.Match(shot, "Dumped to ([^\"\\\\]+)").Groups[1].Value;
+            var walk = File.ReadAllText(Path.Combine(dir, "walk.txt"));
+            Directory.Delete(dir, true);
+            return walk;
+        }
+
+        [Fact]
+        public void EachFloorOfARunIsGeneratedAndComesBackTheSame()
+        {
+            using (var game = new GameHost())
+            {
+                game.Play("click New game", "click 265 250", "click Begin as Revenant", "wait 1", "hold W 1.5", "wait 3", "quit");
+                var first = LoadedWalk(game, 1);
+                Assert.Contains("P", first);
+                Assert.Contains("E", first);
+                Assert.NotEqual(first, LoadedWalk(game, 2));
+                Assert.Equal(first, LoadedWalk(game, 1));
+            }
+        }
 
         [Fact]
         public void SameSeedGivesTheSameFloorAndAnotherSeedAnother()
