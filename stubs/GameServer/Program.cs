@@ -330,12 +330,12 @@ namespace LastReliquary.GameServer
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             HttpListenerResponse response = context.Response;
+            Console.Error.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " -> " + code);
             response.StatusCode = code;
             response.ContentType = type;
             response.ContentLength64 = bytes.Length;
             response.OutputStream.Write(bytes, 0, bytes.Length);
             response.Close();
-            Console.Error.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " -> " + code);
         }
     }
 }

@@ -74,7 +74,14 @@ namespace LastReliquary.Tests
                 Assert.StartsWith("listening on", process.StandardOutput.ReadLine());
             }
 
-            public int Count(string request) { lock (log) return Regex.Matches(log.ToString(), Regex.Escape(request)).Count; }
+            private int Count(string request) { lock (log) return Regex.Matches(log.ToString(), Regex.Escape(request)).Count; }
+
+            /// <summary>Asserts how often the request was logged, giving the log a moment to arrive from the server's process.</summary>
+            public void Expect(int times, string request)
+            {
+                for (int i = 0; i < 50 && Count(request) < times; i++) System.Threading.Thread.Sleep(100);
+                Assert.Equal(times, Count(request));
+            }
 
             public string Send(string url, string token = null, string json = null)
             {
@@ -172,7 +179,7 @@ namespace LastReliquary.Tests
                 Assert.Contains("\"Signed in as " + Hero + ".\"", screen);
                 Assert.Contains("\"Signed in as " + Hero + ".\\nOnline slots are saved", screen);
                 Assert.Contains("button \"Sign in with browser\"", screen.Substring(screen.LastIndexOf("--- screen")));
-                Assert.Equal(1, server.Count("logout -> 200"));
+                server.Expect(1, "logout -> 200");
                 Assert.False(File.Exists(Path.Combine(game.SaveFolder, "online-account.json")));
             });
         }
@@ -233,18 +240,18 @@ namespace LastReliquary.Tests
                 using (var live = new Live(game))
                 {
                     Assert.Contains("Welcome to town.", live.Do(Join(SignIn, NewRun(0))));
-                    Assert.Equal(1, server.Count("slots/0/acquire -> 200"));
-                    Assert.Equal(1, server.Count("slots/0/save -> 200"));
+                    server.Expect(1, "slots/0/acquire -> 200");
+                    server.Expect(1, "slots/0/save -> 200");
                     gate.Shut();
                     live.Do("key I", "click Close (I)", "wait 1");
                     gate.Open();
                     live.Do("wait 3");
-                    Assert.Equal(1, server.Count("slots/0/save -> 200"));
+                    server.Expect(1, "slots/0/save -> 200");
                     live.Do("wait 2");
-                    Assert.Equal(2, server.Count("slots/0/save -> 200"));
-                    Assert.Equal(0, server.Count("heartbeat"));
+                    server.Expect(2, "slots/0/save -> 200");
+                    server.Expect(0, "heartbeat");
                     live.Do("wait 5");
-                    Assert.Equal(1, server.Count("slots/0/heartbeat -> 200"));
+                    server.Expect(1, "slots/0/heartbeat -> 200");
                 }
                 gate.Shut();
             });
@@ -272,7 +279,7 @@ namespace LastReliquary.Tests
                     server.TakeSlot(0);
                     live.Do(Join(new[] { "click Load game" }, pick, new[] { "click Delete", "click Delete", "wait 0.1" }));
                     Assert.Contains("No saved runs online yet.", live.Do("click Take over", "wait 0.1"));
-                    Assert.Equal(2, server.Count("slots/0/delete -> 200"));
+                    server.Expect(2, "slots/0/delete -> 200");
                 }
             });
         }
@@ -289,7 +296,7 @@ namespace LastReliquary.Tests
                     var screen = live.Do("wait 10.5");
                     Assert.Contains("\"This hero was opened on another computer, so this one stopped saving it.\"", screen);
                     Assert.Contains("button \"New game\"", screen);
-                    Assert.Equal(1, server.Count("slots/0/save -> 200"));
+                    server.Expect(1, "slots/0/save -> 200");
 
                     live.Do(NewRun(1));
                     var account = File.ReadAllText(Path.Combine(game.SaveFolder, "online-account.json"));
@@ -310,8 +317,8 @@ namespace LastReliquary.Tests
                 Assert.Contains("button \"New game\"", screen);
                 foreach (int slot in new[] { 0, 1 })
                 {
-                    Assert.Equal(2, server.Count("slots/" + slot + "/save -> 200"));
-                    Assert.Equal(1, server.Count("slots/" + slot + "/release -> 200"));
+                    server.Expect(2, "slots/" + slot + "/save -> 200");
+                    server.Expect(1, "slots/" + slot + "/release -> 200");
                 }
                 Assert.DoesNotContain("\"inUse\":true", server.Send("slots", server.Login()));
             });
@@ -352,8 +359,8 @@ namespace LastReliquary.Tests
                 Assert.Contains("\"This hero has been further than the demo reaches. Continue them in the full game.\"", screens[0]);
                 Assert.Contains("Unreadable save", screens[1]);
                 Assert.Contains("\"This online save could not be read.\"", screens[1]);
-                Assert.Equal(1, server.Count("slots/0/acquire -> 200"));
-                Assert.Equal(1, server.Count("slots/1/release -> 200"));
+                server.Expect(1, "slots/0/acquire -> 200");
+                server.Expect(1, "slots/1/release -> 200");
             });
         }
     }
