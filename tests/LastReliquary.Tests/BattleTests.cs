@@ -10,15 +10,13 @@ namespace LastReliquary.Tests
     /// <summary>Fights, death and the reliquary, played from a crypt save with the hero standing on mobs.</summary>
     public class BattleTests
     {
-        const string SaveName = "last-reliquary-save-1.json";
-
         // A crypt floor as the game writes it: a new Revenant walks into the town portal.
         static readonly Lazy<string> Crypt = new Lazy<string>(() =>
         {
             using (var game = new GameHost())
             {
                 game.Play("click New game", "click 265 250", "click Begin as Revenant", "wait 1", "hold W 3", "wait 3", "quit");
-                return File.ReadAllText(Path.Combine(game.SaveFolder, SaveName));
+                return File.ReadAllText(game.SlotFile());
             }
         });
 
@@ -37,7 +35,7 @@ namespace LastReliquary.Tests
             floor["monsters"] = mobs;
             floor["playerPosition"] = Pos(x + 0.3f, y);
             edit?.Invoke(save);
-            File.WriteAllText(Path.Combine(game.SaveFolder, SaveName), save.ToJsonString());
+            File.WriteAllText(game.SlotFile(), save.ToJsonString());
         }
 
         static void BossFloor(JsonNode save, int challenge)
@@ -48,7 +46,7 @@ namespace LastReliquary.Tests
         static string Load(GameHost game, params string[] script) =>
             game.Play(new[] { "click Load game", "click 265 250", "click Load" }.Concat(script).Append("quit").ToArray());
 
-        static JsonNode Saved(GameHost game) => JsonNode.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, SaveName)));
+        static JsonNode Saved(GameHost game) => JsonNode.Parse(File.ReadAllText(game.SlotFile()));
 
         static string[] Screens(string output) => output.Split("--- end ---");
 

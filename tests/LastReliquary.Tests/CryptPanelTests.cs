@@ -20,9 +20,8 @@ namespace LastReliquary.Tests
         static string RunAndSave(GameHost g, params string[] script) => Run(g, script.Concat(SaveQuit).ToArray());
         static void Has(string screen, params string[] texts) { foreach (var t in texts) Assert.Contains(t, screen); }
         static string[] Screens(string output) => output.Split("--- screen ---").Skip(1).ToArray();
-        static string Slot(GameHost g) => Path.Combine(g.SaveFolder, "last-reliquary-save-1.json");
-        static JsonNode Read(GameHost g) => JsonNode.Parse(File.ReadAllText(Slot(g)));
-        static void Write(GameHost g, JsonNode d) => File.WriteAllText(Slot(g), d.ToJsonString());
+        static JsonNode Read(GameHost g) => JsonNode.Parse(File.ReadAllText(g.SlotFile()));
+        static void Write(GameHost g, JsonNode d) => File.WriteAllText(g.SlotFile(), d.ToJsonString());
         static JsonObject At(double x, double y) => new JsonObject { ["x"] = x, ["y"] = y };
         static string F(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 
@@ -172,7 +171,7 @@ namespace LastReliquary.Tests
             Assert.True(buy.Success);
             int left = 400 - int.Parse(buy.Groups[1].Value);
             Has(s[2], "\"" + left + " gold\"", "Your bag (1)");
-            Assert.DoesNotContain("Old Blade", File.ReadAllText(Slot(g)).Split("\"shop\"")[0]);
+            Assert.DoesNotContain("Old Blade", File.ReadAllText(g.SlotFile()).Split("\"shop\"")[0]);
 
             // Quit in the shop: it opens again on load, one ware short; Walk on takes the stairs.
             s = Screens(Run(g, "screen", "click Walk on", "wait 0.1", "screen", "quit"));

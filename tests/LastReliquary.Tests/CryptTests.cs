@@ -29,7 +29,7 @@ namespace LastReliquary.Tests
         static WalkGrid Save(GameHost game, int zone, Vector2? at = null, string mobs = null, string gear = "\"hp\":196")
         {
             var grid = Grid(zone);
-            File.WriteAllText(Path.Combine(game.SaveFolder, "last-reliquary-save-1.json"), "{\"hero\":{\"name\":\"Ada\",\"level\":1,\"mana\":63,"
+            File.WriteAllText(game.SlotFile(), "{\"hero\":{\"name\":\"Ada\",\"level\":1,\"mana\":63,"
                 + "\"stats\":{\"str\":8,\"dex\":4,\"intel\":2,\"vit\":8,\"def\":6}," + gear + $"}},\"runSeed\":{Seed},\"zone\":{zone},\"meta\":{{\"highestZone\":{zone}}},"
                 + $"\"floor\":{{\"zone\":{zone},\"width\":{grid.Width},\"height\":{grid.Height},\"playerPosition\":{V(at ?? grid.CellCenter(grid.PlayerStart))},"
                 + $"\"monsters\":[{mobs ?? Mob("skeleton", Vector2.zero, true)}]}}}}");
@@ -40,7 +40,7 @@ namespace LastReliquary.Tests
         static string[] Play(GameHost game, IEnumerable<string> commands) =>
             game.Play(new[] { "click Load game", "click 265 250", "click Load", "wait 0.5" }.Concat(commands).ToArray()).Split("--- end ---");
 
-        static JsonElement Saved(GameHost game) => JsonDocument.Parse(File.ReadAllText(Path.Combine(game.SaveFolder, "last-reliquary-save-1.json"))).RootElement;
+        static JsonElement Saved(GameHost game) => JsonDocument.Parse(File.ReadAllText(game.SlotFile())).RootElement;
 
         static int SeenCells(GameHost game) => Convert.FromBase64String(Saved(game).GetProperty("floor").GetProperty("discovered").GetString())
             .Sum(b => Convert.ToString(b, 2).Count(c => c == '1'));

@@ -13,6 +13,9 @@ namespace LastReliquary.Tests
         public string DataHome { get; } = Path.Combine(Path.GetTempPath(), "reliquary-test-" + Guid.NewGuid().ToString("N"));
         public string SaveFolder => Path.Combine(DataHome, "The Last Reliquary");
 
+        /// <summary>The save file of a local slot, numbered from 1.</summary>
+        public string SlotFile(int slot = 1) => Path.Combine(SaveFolder, "last-reliquary-save-" + slot + ".json");
+
         public GameHost() { Directory.CreateDirectory(SaveFolder); }
 
         /// <summary>Runs one session of the host on the script; returns what it printed.</summary>

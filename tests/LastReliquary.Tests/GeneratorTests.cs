@@ -37,7 +37,7 @@ namespace LastReliquary.Tests
         /// <summary>The walk map of the floor slot 1 loads onto, from the debug overlay's dump (F3).</summary>
         private static string LoadedWalk(GameHost game, int zone)
         {
-            var path = Path.Combine(game.SaveFolder, "last-reliquary-save-1.json");
+            var path = game.SlotFile();
             var save = JsonNode.Parse(File.ReadAllText(path));
             save["zone"] = zone;
             save.AsObject().Remove("floor");

@@ -10,8 +10,6 @@ namespace LastReliquary.Tests
         const string Card1 = "click 265 250", Card2 = "click 481 250", Card3 = "click 697 250";
         const string NameField = "click 510 121", ConfirmLeft = "click 410 330";
 
-        static string SlotFile(GameHost game, int slot) => Path.Combine(game.SaveFolder, "last-reliquary-save-" + slot + ".json");
-
         static void Write(string path, string name, string more = "")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -30,7 +28,7 @@ namespace LastReliquary.Tests
                     "click Begin as Nightstalker", "wait 0.5", "screen", "quit");
                 Assert.Contains("\"ABCDEFGHIJKLMNOP  Nightstalker Lv 1\"", shown);
                 Assert.Contains("Welcome to town. Step into the portal to enter the crypt.", shown);
-                Assert.Contains("\"name\": \"ABCDEFGHIJKLMNOP\"", File.ReadAllText(SlotFile(game, 2)));
+                Assert.Contains("\"name\": \"ABCDEFGHIJKLMNOP\"", File.ReadAllText(game.SlotFile(2)));
             }
         }
 
@@ -39,7 +37,7 @@ namespace LastReliquary.Tests
         {
             using (var game = new GameHost())
             {
-                Write(SlotFile(game, 1), "Ada");
+                Write(game.SlotFile(1), "Ada");
                 var s = Screens(game.Play("click New game", Card1, "screen", "click Cancel", "screen",
                     Card1, "click Replace", "click Begin as Revenant", "wait 0.5", "screen", "quit"));
                 Assert.Contains("Slot 1 already holds Ada's run.", s[1]);
@@ -47,7 +45,7 @@ namespace LastReliquary.Tests
                 Assert.Contains("Ada\\nClass: Plaguebound", s[2]);
                 Assert.DoesNotContain("Replace", s[2]);
                 Assert.Contains("\"Revenant  Revenant Lv 1\"", s[3]);
-                Assert.Contains("\"classId\": 0", File.ReadAllText(SlotFile(game, 1)));
+                Assert.Contains("\"classId\": 0", File.ReadAllText(game.SlotFile(1)));
             }
         }
 
@@ -56,7 +54,7 @@ namespace LastReliquary.Tests
         {
             using (var game = new GameHost())
             {
-                Write(SlotFile(game, 1), "Ada", ",\"inTown\":true,\"savedAt\":\"2025-01-02 03:04\"");
+                Write(game.SlotFile(1), "Ada", ",\"inTown\":true,\"savedAt\":\"2025-01-02 03:04\"");
                 var s = Screens(game.Play("click Load game", "screen", Card1, "click Load", "wait 0.5", "screen", "quit"));
                 Assert.Contains("\"Ada\\nClass: Plaguebound\\nLevel: 3\\nGold: 42\\nZone: Crypt\\nFloor: 1\\nSaved 2025-01-02 03:04\"", s[1]);
                 Assert.Contains("\"Ada  Plaguebound Lv 3\"", s[2]);
@@ -70,8 +68,8 @@ namespace LastReliquary.Tests
         {
             using (var game = new GameHost())
             {
-                File.WriteAllText(SlotFile(game, 1), "not a save");
-                Write(SlotFile(game, 3), "Far", ",\"zone\":12");
+                File.WriteAllText(game.SlotFile(1), "not a save");
+                Write(game.SlotFile(3), "Far", ",\"zone\":12");
                 var s = Screens(game.Play("click Load game", Card2, "screen", Card1, "click Load", "screen",
                     Card3, "click Load", "screen", "quit"));
                 Assert.Contains("\"Slot 2 is empty.\"", s[1]);
@@ -87,14 +85,14 @@ namespace LastReliquary.Tests
         {
             using (var game = new GameHost())
             {
-                Write(SlotFile(game, 1), "Ada");
+                Write(game.SlotFile(1), "Ada");
                 var s = Screens(game.Play("click Load game", Card1, "click Delete", "screen", "click Cancel", "screen",
                     "click Delete", ConfirmLeft, "screen", "quit"));
                 Assert.Contains("Delete the run in slot 1 (Ada)?", s[1]);
                 Assert.Contains("Ada\\nClass", s[2]);
                 Assert.DoesNotContain("Delete the run", s[2]);
                 Assert.Contains("No saved runs on this computer yet.", s[3]);
-                Assert.False(File.Exists(SlotFile(game, 1)));
+                Assert.False(File.Exists(game.SlotFile(1)));
             }
         }
 
@@ -153,7 +151,7 @@ namespace LastReliquary.Tests
                     "click Save and quit to menu", "click Load game", Card1, "click Delete", ConfirmLeft, "key Escape",
                     "click Exit", "screen");
                 Assert.DoesNotContain("--- screen ---", shown);
-                Assert.False(File.Exists(SlotFile(game, 1)));
+                Assert.False(File.Exists(game.SlotFile(1)));
             }
         }
 
@@ -170,7 +168,7 @@ namespace LastReliquary.Tests
             using (var game = new GameHost())
             {
                 string unity = Path.Combine(game.DataHome, "unity");
-                Write(SlotFile(game, 1), "Ada");
+                Write(game.SlotFile(1), "Ada");
                 Write(Path.Combine(game.SaveFolder, "last-reliquary-save.json"), "Legacy");
                 Write(Path.Combine(unity, "last-reliquary-save-1.json"), "Old1");
                 Write(Path.Combine(unity, "last-reliquary-save-2.json"), "Old2");

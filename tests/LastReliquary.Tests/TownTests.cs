@@ -19,13 +19,12 @@ namespace LastReliquary.Tests
         static string[] Script(params object[] parts) =>
             parts.SelectMany(p => p is string s ? new[] { s } : (string[])p).ToArray();
 
-        static string SavePath(GameHost game) => Path.Combine(game.SaveFolder, "last-reliquary-save-1.json");
-        static JsonNode Save(GameHost game) => JsonNode.Parse(File.ReadAllText(SavePath(game)));
+        static JsonNode Save(GameHost game) => JsonNode.Parse(File.ReadAllText(game.SlotFile()));
         static void EditHero(GameHost game, System.Action<JsonNode> edit)
         {
             var save = Save(game);
             edit(save["hero"]);
-            File.WriteAllText(SavePath(game), save.ToJsonString());
+            File.WriteAllText(game.SlotFile(), save.ToJsonString());
         }
 
         // Screen section i (0-based) of the host's output.
