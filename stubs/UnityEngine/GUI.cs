@@ -7,11 +7,10 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
+    public enum TextClipping { Overflow }
 
     public sealed class Event
     {
@@ -24,7 +23,6 @@ namespace UnityEngine
         public char character { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }
-        public Vector2 delta { get; set; }
         /// <summary>Where the mouse is on the screen (top-left origin); the host sets it.</summary>
         public Vector2 screenMouse;
         /// <summary>The mouse in the GUI space in force: GUI.matrix, groups and scroll views undone.</summary>
@@ -37,11 +35,8 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent("");
         public string text;
         public string tooltip;
-        public Texture image;
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) { this.image = image; text = ""; }
     }
 
     public sealed class RectOffset
@@ -63,7 +58,6 @@ namespace UnityEngine
     public sealed class GUIStyle
     {
         public static GUIStyle none => new GUIStyle();
-        public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
@@ -75,7 +69,6 @@ namespace UnityEngine
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -88,13 +81,11 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
             border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
         }
@@ -119,18 +110,13 @@ namespace UnityEngine
         }
 
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-            GUI.Record("label", position, content != null ? content.text : "");
-        }
     }
 
     public sealed class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", fontSize = 13, wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button", fontSize = 13, alignment = TextAnchor.MiddleCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", fontSize = 13 };
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", fontSize = 13, alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; set; } = new GUIStyle { fontSize = 13, wordWrap = true };
+        public GUIStyle button { get; set; } = new GUIStyle { fontSize = 13, alignment = TextAnchor.MiddleCenter };
+        public GUIStyle textField { get; set; } = new GUIStyle { fontSize = 13 };
     }
 
     /// <summary>One text the last Repaint drew, with its screen rect.</summary>
@@ -140,7 +126,7 @@ namespace UnityEngine
         public string Text;
         public Rect Rect;
         public bool Enabled;
-        public int Depth;
+        internal int Depth;
     }
 
     public static class GUIUtility
@@ -184,7 +170,7 @@ namespace UnityEngine
 
         /// <summary>The host queues a mouse or key event for the next frame's OnGUI passes.</summary>
         public static void Queue(Event e) { queued.Add(e); }
-        public static Vector2 MouseScreen { get; set; } = new Vector2(-1f, -1f);
+        private static Vector2 MouseScreen = new Vector2(-1f, -1f);
 
         internal static Vector2 ToScreen(Vector2 local) => matrix.MultiplyPoint3x4(local + Offset);
         internal static Vector2 ToLocal(Vector2 screen) => (Vector2)matrix.inverse.MultiplyPoint3x4(screen) - Offset;
@@ -219,18 +205,9 @@ namespace UnityEngine
             drawing.Add(new GuiRecord { Kind = kind, Text = Plain(text), Rect = screen, Enabled = enabled, Depth = currentDepth });
         }
 
-        public static void Label(Rect r, string text) => Label(r, text, skin.label);
         public static void Label(Rect r, string text, GUIStyle style) => Record("label", r, text);
-        public static void Label(Rect r, GUIContent content) => Label(r, content, skin.label);
-        public static void Label(Rect r, GUIContent content, GUIStyle style)
-        {
-            Record("label", r, content.text);
-            if (!string.IsNullOrEmpty(content.tooltip) && Hit(r)) tooltip = content.tooltip;
-        }
 
-        public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
         public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
-        public static bool Button(Rect r, GUIContent content) => Button(r, content, skin.button);
 
         /// <summary>True on the MouseUp inside the button after a MouseDown there, while enabled.</summary>
         public static bool Button(Rect r, GUIContent content, GUIStyle style)
@@ -254,13 +231,8 @@ namespace UnityEngine
             return false;
         }
 
-        public static string TextField(Rect r, string text) => Field(r, text, -1, null, skin.textField);
-        public static string TextField(Rect r, string text, int maxLength) => Field(r, text, maxLength, null, skin.textField);
-        public static string TextField(Rect r, string text, GUIStyle style) => Field(r, text, -1, null, style);
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style) => Field(r, text, maxLength, null, style);
-        public static string PasswordField(Rect r, string password, char maskChar) => Field(r, password, -1, maskChar, skin.textField);
         public static string PasswordField(Rect r, string password, char maskChar, int maxLength, GUIStyle style) => Field(r, password, maxLength, maskChar, style);
-        public static string PasswordField(Rect r, string password, char maskChar, GUIStyle style) => Field(r, password, -1, maskChar, style);
 
         /// <summary>A click gives the field focus; typed characters edit the focused field.</summary>
         private static string Field(Rect r, string text, int maxLength, char? mask, GUIStyle style)
@@ -298,7 +270,6 @@ namespace UnityEngine
         public static string GetNameOfFocusedControl() => focusedName != null && !focusedName.StartsWith("field@") ? focusedName : "";
 
         public static void DrawTexture(Rect r, Texture image) { }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
 
         public static void BeginGroup(Rect r)
@@ -311,13 +282,6 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view)
         {
-            var e = Event.current;
-            if (e.type == EventType.ScrollWheel && Hit(position))
-            {
-                float most = Math.Max(0f, view.height - position.height);
-                scroll.y = Mathf.Clamp(scroll.y + e.delta.y * 20f, 0f, most);
-                e.Use();
-            }
             BeginGroup(position);
             var top = frames.Pop();
             frames.Push(new Frame { Offset = top.Offset - scroll - view.position, Clip = top.Clip });
@@ -349,7 +313,7 @@ namespace UnityEngine
                 if (e.type == EventType.Repaint) order.Reverse();
                 foreach (var mb in order)
                 {
-                    if (mb.destroyed || !mb.isActiveAndEnabled) continue;
+                    if (mb.destroyed || !mb.gameObject.activeInHierarchy) continue;
                     Event.current = e;
                     matrix = Matrix4x4.identity;
                     color = Color.white;

@@ -6,10 +6,10 @@ using BigGustave;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum CameraClearFlags { SolidColor = 2 }
 
     public class Texture : Object
     {
@@ -40,12 +40,6 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < width && y < height) Readable[y * width + x] = c;
         }
-        public Color[] GetPixels()
-        {
-            var all = new Color[width * height];
-            for (int i = 0; i < all.Length; i++) all[i] = Readable[i];
-            return all;
-        }
         public Color[] GetPixels(int x, int y, int w, int h)
         {
             var block = new Color[w * h];
@@ -57,15 +51,9 @@ namespace UnityEngine
         {
             for (int i = 0; i < colors.Length && i < Readable.Length; i++) pixels[i] = colors[i];
         }
-        public void SetPixels(int x, int y, int w, int h, Color[] colors)
-        {
-            for (int row = 0; row < h; row++)
-                for (int col = 0; col < w; col++) Readable[(y + row) * width + x + col] = colors[row * w + col];
-        }
         public Color32[] GetPixels32() => (Color32[])Readable.Clone();
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, Readable, Math.Min(colors.Length, pixels.Length)); }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) pixels = null; }
 
         public byte[] EncodeToPNG()
@@ -101,21 +89,11 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
+        public Rect textureRect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        /// <summary>The pivot is given as a share of the rect and kept in pixels, as Unity keeps it.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite
-            {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), name = texture != null ? texture.name : "",
-            };
+            return new Sprite { texture = texture, textureRect = rect, name = texture != null ? texture.name : "" };
         }
     }
 
@@ -132,7 +110,7 @@ namespace UnityEngine
         public bool flipX { get; set; }
     }
 
-    public sealed class Camera : Behaviour
+    public sealed class Camera : Component
     {
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
@@ -189,7 +167,7 @@ namespace UnityEngine
     public sealed class AudioClip : Object { }
 
     /// <summary>Audio is a device: the source holds its values and plays nothing.</summary>
-    public sealed class AudioSource : Behaviour
+    public sealed class AudioSource : Component
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -200,11 +178,10 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() { isPlaying = clip != null; }
         public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
     }
 
-    public sealed class AudioListener : Behaviour
+    public sealed class AudioListener : Component
     {
         public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }

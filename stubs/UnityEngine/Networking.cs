@@ -7,10 +7,9 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
         internal byte[] data;
-        public void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -18,12 +17,10 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { this.data = data; }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal byte[] bytes = new byte[0];
         public string text => Encoding.UTF8.GetString(bytes);
-        public byte[] data => bytes;
-        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
@@ -38,22 +35,19 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         private static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseProxy = false });
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
+        private readonly string url, method;
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 
-        public string url { get; set; }
-        public string method { get; set; }
         public int timeout { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
 
         public void SetRequestHeader(string name, string value) { headers[name] = value; }
 
@@ -82,12 +76,10 @@ namespace UnityEngine.Networking
                         var body = await response.Content.ReadAsByteArrayAsync(cancel.Token).ConfigureAwait(false);
                         if (downloadHandler != null) downloadHandler.bytes = body;
                         result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                        if (!response.IsSuccessStatusCode) error = "HTTP/1.1 " + responseCode;
                     }
                 }
                 catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException)
                 {
-                    error = e.Message;
                     result = Result.ConnectionError;
                 }
             }

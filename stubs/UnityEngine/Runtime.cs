@@ -17,15 +17,14 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float step)
         {
             frameCount++;
             unscaledDeltaTime = step;
-            deltaTime = step * timeScale;
+            deltaTime = step;
             unscaledTime += step;
-            time += deltaTime;
+            time += step;
         }
     }
 
@@ -59,9 +58,6 @@ namespace UnityEngine
             Engine.Broadcast("OnApplicationQuit");
             Engine.QuitRequested = true;
         }
-
-        /// <summary>The host tells the game that its window gained or lost focus.</summary>
-        public static void Focus(bool focused) { Engine.Broadcast("OnApplicationFocus", focused); }
     }
 
     public static class SystemInfo
@@ -75,7 +71,7 @@ namespace UnityEngine
         public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("error: " + message);
-        public static void LogException(Exception e) => Console.Error.WriteLine("exception: " + e);
+        internal static void LogException(Exception e) => Console.Error.WriteLine("exception: " + e);
     }
 
     public static class Screen
@@ -95,7 +91,7 @@ namespace UnityEngine
         private static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 
         /// <summary>The Resources folder beside the game's assembly.</summary>
-        public static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+        private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object
         {
@@ -157,13 +153,15 @@ namespace UnityEngine
             Values.TryGetValue(key, out var v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : fallback;
         public static int GetInt(string key, int fallback = 0) =>
             Values.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : fallback;
-        public static void SetFloat(string key, float value) { Values[key] = value.ToString("R", CultureInfo.InvariantCulture); Save(); }
-        public static void Save() { File.WriteAllText(FilePath, JsonSerializer.Serialize(Values)); }
+        public static void SetFloat(string key, float value)
+        {
+            Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
+        }
     }
 
     /// <summary>
-    /// Unity's rules: public fields and [SerializeField] fields of [Serializable] types; no
-    /// properties, no [NonSerialized]. The text itself is handed on to System.Text.Json.
+    /// Unity's rules: public fields of [Serializable] types; no properties, no [NonSerialized]. The text itself is handed on to System.Text.Json.
     /// </summary>
     public static class JsonUtility
     {
@@ -188,11 +186,8 @@ namespace UnityEngine
             var chain = new List<Type>();
             for (var t = type; t != null && t != typeof(object); t = t.BaseType) chain.Insert(0, t);
             foreach (var t in chain)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly && !f.IsPublic) continue;
-                    if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) yield return f;
-                }
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                    if (!f.IsDefined(typeof(NonSerializedAttribute))) yield return f;
         }
 
         private static bool IsList(Type t) => t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
