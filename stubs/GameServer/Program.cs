@@ -69,20 +69,7 @@ namespace LastReliquary.GameServer
             Console.WriteLine("listening on " + origin);
 
             // One request at a time, so the state needs no locking.
-            while (true)
-            {
-                HttpListenerContext context = listener.GetContext();
-                try
-                {
-                    Handle(context);
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine(e);
-                    try { Send(context, 500, Error("The stand-in server failed: " + e.Message)); }
-                    catch (Exception) { /* the connection is gone */ }
-                }
-            }
+            while (true) Handle(listener.GetContext());
         }
 
         private static int Usage()
@@ -101,8 +88,7 @@ namespace LastReliquary.GameServer
             if (!path.StartsWith(Api)) { Send(context, 404, Error("Not found.")); return; }
             string route = path.Substring(Api.Length);
 
-            JsonElement body = default;
-            if (method == "POST" && !TryReadBody(request, out body)) { Send(context, 400, Error("The body is not a JSON object.")); return; }
+            JsonElement body = method == "POST" ? ReadBody(request) : default;
 
             if (method == "POST" && route == "login") { Login(context, body); return; }
             if (method == "POST" && route == "link/start") { StartLink(context); return; }
@@ -124,11 +110,7 @@ namespace LastReliquary.GameServer
             // slots/N/acquire, heartbeat, save, release or delete
             string[] parts = route.Split('/');
             if (method != "POST" || parts.Length != 3 || parts[0] != "slots") { Send(context, 404, Error("Not found.")); return; }
-            if (!int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out int n) || n >= SlotCount)
-            {
-                Send(context, 404, Error("There is no slot " + parts[1] + "."));
-                return;
-            }
+            int n = int.Parse(parts[1], CultureInfo.InvariantCulture);
             Slot slot = account.Slots[n];
             string lockToken = Str(body, "lockToken");
             bool holds = slot.LockToken != null && lockToken == slot.LockToken;
@@ -152,11 +134,9 @@ namespace LastReliquary.GameServer
                     return;
                 case "save":
                     if (!holds) { Send(context, 409, Error("This hero was opened on another computer.")); return; }
-                    string saveData = Str(body, "saveData");
-                    if (string.IsNullOrEmpty(saveData)) { Send(context, 400, Error("saveData is missing.")); return; }
-                    slot.SaveData = saveData;
+                    slot.SaveData = Str(body, "saveData");
                     slot.SavedAt = Now();
-                    Send(context, 200, new Json { ["ok"] = true, ["savedAt"] = slot.SavedAt });
+                    Send(context, 200, new Json { ["ok"] = true });
                     return;
                 case "release":
                     if (holds) { slot.LockToken = null; slot.LockDevice = null; }
@@ -225,14 +205,13 @@ namespace LastReliquary.GameServer
             Send(context, 200, SignIn(link.ApprovedFor, "approved"));
         }
 
-        /// <summary>GET /link/CODE[?email=...] — what the browser page would do: approve the code.</summary>
+        /// <summary>GET /link/CODE — what the browser page would do: approve the code for the first account.</summary>
         private static void ApproveLink(HttpListenerContext context, string code)
         {
-            string email = context.Request.QueryString["email"];
-            Account account = email != null ? Find(email) : (accounts.Count > 0 ? accounts[0] : null);
+            Account account = accounts.Count > 0 ? accounts[0] : null;
             if (!links.TryGetValue(code, out Link link)) { SendText(context, 404, "No such sign-in code: " + code); return; }
             if (Now() >= link.ExpiresAt) { SendText(context, 410, "The code " + code + " has expired."); return; }
-            if (account == null) { SendText(context, 404, "No such account: " + (email ?? "(none configured)")); return; }
+            if (account == null) { SendText(context, 404, "No account is configured."); return; }
             link.ApprovedFor = account;
             SendText(context, 200, "Approved " + code + " for " + account.Email + ". You can go back to the game.");
         }
@@ -276,30 +255,22 @@ namespace LastReliquary.GameServer
             return null;
         }
 
-        private static bool TryReadBody(HttpListenerRequest request, out JsonElement body)
+        private static JsonElement ReadBody(HttpListenerRequest request)
         {
-            body = default;
             string text;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) text = reader.ReadToEnd();
             if (string.IsNullOrWhiteSpace(text)) text = "{}";
-            try
-            {
-                using (JsonDocument document = JsonDocument.Parse(text)) body = document.RootElement.Clone();
-            }
-            catch (JsonException) { return false; }
-            return body.ValueKind == JsonValueKind.Object;
+            using (JsonDocument document = JsonDocument.Parse(text)) return document.RootElement.Clone();
         }
 
         private static string Str(JsonElement body, string name)
         {
-            if (body.ValueKind != JsonValueKind.Object) return null;
             return body.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         }
 
         private static bool Flag(JsonElement body, string name)
         {
-            return body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out JsonElement value) &&
-                   value.ValueKind == JsonValueKind.True;
+            return body.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.True;
         }
 
         private static Json Error(string message) => new Json { ["error"] = message };
