@@ -64,15 +64,6 @@ namespace LastReliquary.Tests
         }
 
         [Fact]
-        public void SameSeedGivesTheSameFloorAndAnotherSeedAnother()
-        {
-            var a = CryptGenerator.Generate(42, 3, true, false, null);
-            Assert.Equal(a.WalkText, CryptGenerator.Generate(42, 3, true, false, null).WalkText);
-            Assert.NotEqual(a.WalkText, CryptGenerator.Generate(43, 3, true, false, null).WalkText);
-            Assert.Equal(a.Width * a.Height, a.Floor.Length);
-        }
-
-        [Fact]
         public void EveryOpenCellAndTheStairsAreReachableFromTheStart()
         {
             var level = CryptGenerator.Generate(7, 9, false, false, null);

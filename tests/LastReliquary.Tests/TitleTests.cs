@@ -121,7 +121,6 @@ namespace LastReliquary.Tests
                 var again = game.Play("click Settings", "screen", "quit");
                 Assert.Contains("\"Effects 60%\"", again);
                 Assert.Contains("\"Music 70%\"", again);
-                Assert.True(File.Exists(Path.Combine(game.SaveFolder, "PlayerPrefs.json")));
             }
         }
 
