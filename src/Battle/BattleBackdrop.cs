@@ -92,8 +92,8 @@ namespace LastReliquary.Battle
                 {
                     Color next = layerPixels[i];
                     // Each layer is blended by its own alpha: alpha 0 keeps what lies below, and
-                    // alpha 0.5 mixes halfway.
-                    pixels[i] = Color.Lerp(pixels[i], next, next.a);
+                    // alpha 0.5 mixes halfway. The result stays as opaque as the base.
+                    pixels[i] = Color.Lerp(pixels[i], new Color(next.r, next.g, next.b, 1f), next.a);
                 }
             }
             // If none of this scene's layers loaded, zone 1's backdrop is built instead of a plain

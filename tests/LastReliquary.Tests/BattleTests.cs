@@ -195,5 +195,21 @@ namespace LastReliquary.Tests
                 Assert.Equal(1, (int)meta["totalRuns"]);
             }
         }
+
+        [Fact]
+        public void ASoftShadowLayerLeavesTheBackdropOpaque()
+        {
+            var woods = Path.Combine(AppContext.BaseDirectory, "Resources", "Art", "Maps", "AshenWoods");
+            var shadow = new UnityEngine.Texture2D(400, 300);
+            shadow.SetPixels32(Enumerable.Repeat(new UnityEngine.Color32(0, 0, 0, 128), 400 * 300).ToArray());
+            Directory.CreateDirectory(Path.Combine(woods, "Layers"));
+            File.WriteAllBytes(Path.Combine(woods, "Layers", "Shadows.png"), shadow.EncodeToPNG());
+            try
+            {
+                // Floor 11 is the woods' first floor; its other layers are missing and skipped.
+                Assert.DoesNotContain(LastReliquary.Battle.BattleBackdrop.Create(11).GetPixels32(), p => p.a != 255);
+            }
+            finally { Directory.Delete(woods, true); }
+        }
     }
 }
