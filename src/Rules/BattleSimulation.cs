@@ -259,7 +259,7 @@ namespace LastReliquary.Rules
                     // Scales with missing HP. A target at 25% HP gives missing 0.75 and a
                     // multiplier of 5 × 1.75 = 8.75.
                     float missing = t.MaxHp > 0 ? 1f - t.Hp / t.MaxHp : 0f;
-                    HitTarget(StatCalculator.RollAttack(Derived, 5f * (1f + missing), out crit), true);
+                    HitTarget(StatCalculator.RollAttack(Derived, 5f * (1f + missing), out crit), crit);
                     break;
                 case SkillId.IronGuard:
                     ironGuardUntil = Time + 5f;
