@@ -70,9 +70,10 @@ namespace LastReliquary.Core
             // rises 0.5 per second. The 0.05 floor keeps a near-silent ceiling from fading almost
             // not at all.
             float step = Time.unscaledDeltaTime / FadeSeconds;
-            current.volume = Mathf.MoveTowards(current.volume, current.clip != null ? ceiling : 0f,
+            // A lowered ceiling takes effect at once; only rises and fade-outs below it are eased.
+            current.volume = Mathf.MoveTowards(Mathf.Min(current.volume, ceiling), current.clip != null ? ceiling : 0f,
                 step * Mathf.Max(ceiling, 0.05f));
-            fading.volume = Mathf.MoveTowards(fading.volume, 0f, step * Mathf.Max(ceiling, 0.05f));
+            fading.volume = Mathf.MoveTowards(Mathf.Min(fading.volume, ceiling), 0f, step * Mathf.Max(ceiling, 0.05f));
             // A source that is playing but silent is stopped, so it is idle when Switch next
             // reuses it.
             if (fading.isPlaying && fading.volume <= 0f) fading.Stop();
