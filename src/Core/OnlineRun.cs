@@ -23,7 +23,7 @@ namespace LastReliquary.Core
         /// <summary>True while the server can't be reached.</summary>
         public bool Offline { get; private set; }
 
-        public bool LastEndSaved { get; private set; }
+        public bool LastEndSaved { get; private set; } = true;
 
         public int Slot { get; private set; }
         public event Action<string> Lost;
@@ -92,8 +92,8 @@ namespace LastReliquary.Core
             sending = true;
             Online.Save(Slot, token, json, outcome =>
             {
-                // Reset before the staleness check so a stale reply cannot leave sending stuck.
-                sending = false;
+                // A stale reply leaves sending to the session now holding the lock; Begin resets it.
+                if (token == lockToken) sending = false;
                 if (!Active || token != lockToken) return;
                 if (outcome == SaveOutcome.Unreachable)
                 {
@@ -133,6 +133,7 @@ namespace LastReliquary.Core
             pending = null;
             lockToken = null;
             Offline = false;
+            LastEndSaved = false; // what is queued now or later is never sent
             Lost?.Invoke(reason);
         }
 
@@ -144,8 +145,9 @@ namespace LastReliquary.Core
         /// </summary>
         public void End(Action done)
         {
-            // With no session holding the slot, this reports saved, including after a Lost.
-            if (!Active) { LastEndSaved = true; done?.Invoke(); return; }
+            // With no session holding the slot, the last result stands: saved, or unsaved after a
+            // Lost.
+            if (!Active) { done?.Invoke(); return; }
             StartCoroutine(Finish(done));
         }
 
