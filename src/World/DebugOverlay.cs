@@ -111,7 +111,7 @@ namespace LastReliquary.World
         {
             GameManager game = GameManager.Instance;
             CryptLevel level = game != null ? game.Map.Level : null;
-            if (level == null) return;
+            if (level == null || game.Player == null) return;
 
             // The stamp has one-second resolution, so two dumps within the same second write into
             // the same folder.
@@ -283,6 +283,8 @@ namespace LastReliquary.World
             Vector3 screen = new Vector3(mouse.x * GuiKit.Scale, Screen.height - mouse.y * GuiKit.Scale, 0f);
             Vector2 world = cam.ScreenToWorldPoint(screen);
             Vector2Int under = grid.WorldToCell(world);
+            // A drag holds to the grid's edge, so its release off the grid still ends it.
+            if (dragging) under = new Vector2Int(Mathf.Clamp(under.x, 0, grid.Width - 1), Mathf.Clamp(under.y, 0, grid.Height - 1));
             // Off the grid nothing is traced and a click there is not taken.
             if (under.x < 0 || under.y < 0 || under.x >= grid.Width || under.y >= grid.Height) return;
 
