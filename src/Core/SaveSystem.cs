@@ -103,7 +103,7 @@ namespace LastReliquary.Core
         {
             // This stamps the caller's object in place with the format version and the local save
             // time, to the minute.
-            data.version = 3;
+            data.version = SaveData.CurrentVersion;
             data.savedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             return JsonUtility.ToJson(data, pretty);
         }
