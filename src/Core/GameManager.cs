@@ -852,7 +852,7 @@ namespace LastReliquary.Core
             int price = ConsumablePrice(def);
             // At most 10 of each consumable. If the hero already holds more than 10, room is
             // negative and the purchase is refused.
-            int room = 10 - Consumables.Count(Hero, def.Id);
+            int room = Consumables.MaxCarried - Consumables.Count(Hero, def.Id);
             // A free item is limited only by amount and room. For example: price 30, gold 100, 8
             // held, amount 5 gives room 2, affordable 3, take 2, cost 60.
             int affordable = price > 0 ? Hero.gold / price : amount;
