@@ -1093,7 +1093,7 @@ namespace LastReliquary.Core
         {
             if (State != GameState.Explore) return;
             battleMobs.Clear();
-            battleMobs.AddRange(Floor.Gather(mob, mob.Feet, GroupRadius, 4));
+            battleMobs.AddRange(Floor.Gather(mob, mob.Feet, GroupRadius, BattleSimulation.MaxEnemies));
             var foes = new List<EnemyDef>();
             foreach (var m in battleMobs) foes.Add(m.Def);
             State = GameState.Battle;
