@@ -805,7 +805,7 @@ namespace LastReliquary.Core
         /// Door coordinates are divided by 8 and y is negated, because the map runs into negative y
         /// (see the bounds in FollowHero). For example, door (40, 16) gives spot (5, -2).
         /// </summary>
-        public static Vector2 VendorSpot(VendorDef v) => new Vector2(v.DoorX / 8f, -v.DoorY / 8f);
+        public static Vector2 VendorSpot(VendorDef v) => new Vector2(v.DoorX / SpriteSheet.PixelsPerUnit, -v.DoorY / SpriteSheet.PixelsPerUnit);
 
         VendorDef FindNearbyVendor()
         {

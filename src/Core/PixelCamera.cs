@@ -1,3 +1,4 @@
+using LastReliquary.Art;
 using UnityEngine;
 
 namespace LastReliquary.Core
@@ -72,7 +73,7 @@ namespace LastReliquary.Core
             // The width limit can only raise the multiple, e.g. 1920 px wide with a 200 px limit
             // gives ceil(9.6) = 10.
             if (maxWidthPx > 0f) mult = Mathf.Max(mult, Mathf.CeilToInt(Screen.width / maxWidthPx));
-            float pixelsPerUnit = 8f * mult;
+            float pixelsPerUnit = SpriteSheet.PixelsPerUnit * mult;
             // Derived from the real screen height so that one unit is exactly pixelsPerUnit
             // pixels; 1080 / 112 gives a half-height of about 9.64 units.
             cam.orthographicSize = Screen.height / (2f * pixelsPerUnit);
