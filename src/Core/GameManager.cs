@@ -916,14 +916,14 @@ namespace LastReliquary.Core
         {
             // The seed decides, per floor, which floors hold a secret.
             bool hasSecret = Secrets.FloorHasSecret(RunSeed, Zone) && Map.HasShrine;
-            Vector2 cryptLoc = Vector2.zero;
+            Vector2 switchPosition = Vector2.zero;
             if (hasSecret)
             {
                 Vector2 start = Map.Grid.CellCenter(Map.Grid.PlayerStart);
                 hasSecret = Map.Grid.TryRandomFloorCell(Secrets.For(RunSeed, Zone, 3), start, SecretMinDistance, out Vector2Int cell);
-                cryptLoc = Map.Grid.CellCenter(cell);
+                switchPosition = Map.Grid.CellCenter(cell);
             }
-            Secret.Configure(hasSecret, cryptLoc, opened, used);
+            Secret.Configure(hasSecret, switchPosition, opened, used);
         }
 
         void Die()
