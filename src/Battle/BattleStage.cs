@@ -128,7 +128,7 @@ namespace LastReliquary.Battle
             {
                 backdropTextures[i] = BattleBackdrop.Create(zone);
                 var t = backdropTextures[i];
-                backdropSprites[i] = LastReliquary.Art.SpriteSheet.Crop(t, 0, 0, t.width, t.height);
+                backdropSprites[i] = SpriteSheet.Crop(t, 0, 0, t.width, t.height);
             }
             backdropRenderer.sprite = backdropSprites[i];
         }
@@ -160,11 +160,11 @@ namespace LastReliquary.Battle
                 }
                 Vector2 foe = Origin + formation[i];
                 enemyActors[i].Setup(CharacterArtLibrary.Get(Sim.Enemies[i].Def.ArtId),
-                    foe, LastReliquary.Art.Facing.FrontLeft, heroPos - foe);
+                    foe, Facing.FrontLeft, heroPos - foe);
             }
             // Runs after the enemy actors are placed, because EnemyPosition reads the actor's
             // transform.
-            heroActor.Setup(heroArt, heroPos, LastReliquary.Art.Facing.FrontRight, EnemyPosition(0) - heroPos);
+            heroActor.Setup(heroArt, heroPos, Facing.FrontRight, EnemyPosition(0) - heroPos);
             SetPhase(BattlePhase.Intro);
         }
 
