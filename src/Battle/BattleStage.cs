@@ -45,7 +45,7 @@ namespace LastReliquary.Battle
         /// <summary>
         /// One actor per formation slot. Enemies past the fourth get no actor and are not shown.
         /// </summary>
-        private readonly BattleActor[] enemyActors = new BattleActor[4];
+        private readonly BattleActor[] enemyActors = new BattleActor[BattleSimulation.MaxEnemies];
 
         private BattleActor heroActor;
         private FloatingTextLayer floats;
