@@ -672,7 +672,7 @@ namespace LastReliquary.Rules
     {
         /// <summary>Floors until the boss from a zone inside a tier (0 on a boss floor).</summary>
         public static int FloorsLeft(int zone)
-            => Zones.IsBossFloor(zone) ? 0 : 10 - Zones.FloorInTier(zone);
+            => Zones.IsBossFloor(zone) ? 0 : Zones.FloorsPerTier - Zones.FloorInTier(zone);
 
         /// <summary>The boss floor the challenge jumps to from <paramref name="zone"/>.</summary>
         public static int BossZone(int zone) => zone + FloorsLeft(zone);
