@@ -648,14 +648,14 @@ namespace LastReliquary.Rules
         {
             // With no floors skipped, rewards and MinRarity stay untouched.
             if (floorsSkipped <= 0) return;
-            float s = BossChallenge.StatMult(floorsSkipped);
-            float r = BossChallenge.RewardMult(floorsSkipped);
-            MaxHp = (int)Math.Round(MaxHp * s);
+            float statMult = BossChallenge.StatMult(floorsSkipped);
+            float rewardMult = BossChallenge.RewardMult(floorsSkipped);
+            MaxHp = (int)Math.Round(MaxHp * statMult);
             // An empowered boss starts at its new full HP.
             Hp = MaxHp;
-            Damage = (int)Math.Round(Damage * s);
-            GoldReward = (int)Math.Round(GoldReward * r);
-            XpReward = (int)Math.Round(XpReward * r);
+            Damage = (int)Math.Round(Damage * statMult);
+            GoldReward = (int)Math.Round(GoldReward * rewardMult);
+            XpReward = (int)Math.Round(XpReward * rewardMult);
             BonusDrops = BossChallenge.BonusDrops(floorsSkipped);
             ItemLevelBonus = BossChallenge.ItemLevelBonus(floorsSkipped);
             MinRarity = BossChallenge.MinRarity(floorsSkipped);
