@@ -284,10 +284,10 @@ namespace LastReliquary.Rules
                     events.Add(BattleEvent.Of(BattleEventType.ManaRestored, 40));
                     break;
                 case SkillId.BloodDrain:
-                    int bd = StatCalculator.RollAttack(Derived, 2.5f, out crit);
-                    HitTarget(bd, crit);
+                    int drainDmg = StatCalculator.RollAttack(Derived, 2.5f, out crit);
+                    HitTarget(drainDmg, crit);
                     // Heals half the damage dealt. A 31 hit heals 16 after rounding.
-                    Heal(GameRandom.Round(bd * 0.5f));
+                    Heal(GameRandom.Round(drainDmg * 0.5f));
                     break;
                 case SkillId.ShadowStep:
                     shadowStepUntil = Time + 5f;
@@ -496,12 +496,12 @@ namespace LastReliquary.Rules
             }
 
             float guardMult = Time < ironGuardUntil ? 0.4f : 1f;
-            float dr = 1f - Derived.DamageReduction;
+            float reductionMult = 1f - Derived.DamageReduction;
             // Every hit that is not dodged deals at least 1. For example, Damage 20 under Iron
             // Guard (0.4) with 25% reduction takes about 6.
             int taken = Math.Max(1, GameRandom.Round(
                     e.Damage * (0.9f + GameRandom.Value() * 0.2f)
-                    * guardMult * dr * Derived.IncomingDamageMult));
+                    * guardMult * reductionMult * Derived.IncomingDamageMult));
             Hero.hp -= taken;
             events.Add(BattleEvent.Of(BattleEventType.EnemyHit, taken, false, null, false, index));
 
