@@ -155,8 +155,8 @@ namespace LastReliquary.Rules
         private static string RareName(Slot slot)
         {
             string[] second = AffixTable.RareSecond[slot];
-            string a = AffixTable.RareFirst[GameRandom.Range(0, AffixTable.RareFirst.Length)];
-            return a + " " + second[GameRandom.Range(0, second.Length)];
+            string first = AffixTable.RareFirst[GameRandom.Range(0, AffixTable.RareFirst.Length)];
+            return first + " " + second[GameRandom.Range(0, second.Length)];
         }
 
         private static string NameFor(Slot slot, int rarity)
@@ -275,9 +275,9 @@ namespace LastReliquary.Rules
             for (int i = 0; i <= maxIndex; i++)
             {
                 float weight = weights[i];
-                int shortfall = Math.Max(0, zone - minZones[i]);
+                int zonesPast = Math.Max(0, zone - minZones[i]);
                 // common loses weight and better tiers gain weight the further the zone is past their minimum.
-                float adjustment = i == 0 ? -Math.Min(weight * .5f, shortfall * .5f) : shortfall * (Math.Min(i, 5) * .4f);
+                float adjustment = i == 0 ? -Math.Min(weight * .5f, zonesPast * .5f) : zonesPast * (Math.Min(i, 5) * .4f);
                 w[i] = Math.Max(0.0001f, weight + adjustment);
                 total += w[i];
             }
