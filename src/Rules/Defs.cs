@@ -36,7 +36,7 @@ namespace LastReliquary.Rules
         public static Slot RandomSlot()
         {
             // uniform among the ten equippable slots
-            return (Slot)GameRandom.Range(0, 10);
+            return (Slot)GameRandom.Range(0, Item.SlotCount);
         }
 
         private const int MagicMaxRarity = 1; // Superior

@@ -14,7 +14,7 @@ namespace LastReliquary.Rules
         public float hp;
         public float mana;
         public Stats stats = new Stats();
-        public Item[] equipped = new Item[10]; // indexed by Slot
+        public Item[] equipped = new Item[Item.SlotCount]; // indexed by Slot
         public List<Item> inventory = new List<Item>(); // backpack
         public List<ConsumableStack> consumables = new List<ConsumableStack>();
         public List<string> pacts = new List<string>();
