@@ -50,7 +50,7 @@ namespace LastReliquary.Rules
             if (forcedMinRarity >= 0) { int floor = Math.Min(forcedMinRarity, Rarities.MaxForZone(ilvl)); if (floor > rarity) rarity = floor; }
             // This runs after the zone cap, so accessories reach rare even in zones whose maximum
             // is lower.
-            if (Item.IsAccessory(slot) && rarity < 2) { rarity = 2; }
+            if (Item.IsAccessory(slot) && rarity < Rarities.Rare) { rarity = Rarities.Rare; }
 
             Item item = new Item
             {
@@ -77,7 +77,7 @@ namespace LastReliquary.Rules
             bool magic = rarity <= MagicMaxRarity;
             // Common rolls no affixes even though its table entry is 1. Superior gets 2, at most
             // one per side.
-            int affixCount = rarity == 0 ? 0 : Rarities.AffixCount(rarity);
+            int affixCount = rarity == Rarities.Common ? 0 : Rarities.AffixCount(rarity);
             int maxPerSide = magic ? 1 : MaxPrefixesOrSuffixes;
             int prefixesUsed = 0;
             int suffixesUsed = 0;
