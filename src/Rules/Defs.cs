@@ -234,10 +234,10 @@ namespace LastReliquary.Rules
 
         static Rarities()
         {
-            weights = new float[25];
-            affixCounts = new int[25];
-            valueMults = new float[25];
-            minZones = new int[25];
+            weights = new float[Names.Length];
+            affixCounts = new int[Names.Length];
+            valueMults = new float[Names.Length];
+            minZones = new int[Names.Length];
             float[] early = { 60, 25, 10, 4, 1 };
             float[] valueBase = { 1f, 1.4f, 2f, 3f, 4.5f };
             for (int i = 0; i < Names.Length; i++)
