@@ -63,7 +63,7 @@ namespace LastReliquary.Rules
             {
                 if (Item.IsNullOrEmpty(it) || it.affixes == null) continue;
                 foreach (Affix a in it.affixes)
-                    if (AffixTable.IsMoveSpeed(a.key)) pct += Math.Max(0, Math.Min(20, a.value));
+                    if (AffixTable.IsMoveSpeed(a.key)) pct += Math.Max(0, Math.Min(AffixTable.MoveSpeedCap, a.value));
             }
             return Math.Min(40, pct);
         }
