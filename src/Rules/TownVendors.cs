@@ -146,14 +146,14 @@ namespace LastReliquary.Rules
         public static TownStock Roll(int highestZone)
         {
             // A highest zone of 0 or below, as on a fresh character, counts as 1.
-            int wealth = Math.Max(1, highestZone);
+            int baseLevel = Math.Max(1, highestZone);
             var ts = new TownStock();
             foreach (VendorDef v in All)
             {
                 if (!v.SellsGear) continue;  // alchemists sell consumables, not gear
                 var vs = new VendorStock { vendor = v.Id };
                 for (int i = 0; i < GearStockSize; i++)
-                    vs.items.Add(ItemRoller.Roll(v.Slot.Value, Math.Max(1, wealth + GameRandom.Range(-2, 2))));
+                    vs.items.Add(ItemRoller.Roll(v.Slot.Value, Math.Max(1, baseLevel + GameRandom.Range(-2, 2))));
                 ts.vendors.Add(vs);
             }
             return ts;
