@@ -29,7 +29,7 @@ namespace LastReliquary.Art
         };
 
         // 32px frames pivot 12px above the bottom; smaller frames shift the pivot so the feet stay on the same spot.
-        private static Vector2 FeetPivot(int frameSize) => new Vector2(0.5f, (12f + (frameSize - 32) / 2f) / frameSize);
+        private static Vector2 FeetPivot(int frameSize) => new Vector2(0.5f, (12f + (frameSize - SpriteSheet.FrameSize) / 2f) / frameSize);
 
         // Sniff the die-sheet height to pick the slice size.
         private static int DetectFrameSize(string id)
