@@ -122,18 +122,17 @@ namespace LastReliquary.World
             }
             foreach (OverheadZone zone in zones)
             {
-                OverheadZone z = zone;
                 // Zone rects are clipped to the image, so zones partly outside it are safe to
                 // give.
-                for (int row = Mathf.Max(0, z.Pixels.yMin); row < Mathf.Min(h, z.Pixels.yMax); row++)
-                for (int col = Mathf.Max(0, z.Pixels.xMin); col < Mathf.Min(w, z.Pixels.xMax); col++)
+                for (int row = Mathf.Max(0, zone.Pixels.yMin); row < Mathf.Min(h, zone.Pixels.yMax); row++)
+                for (int col = Mathf.Max(0, zone.Pixels.xMin); col < Mathf.Min(w, zone.Pixels.xMax); col++)
                 {
                     int i = Index(col, row, w, h);
                     // Empty pixels (-1) stay empty, and a ground already below the zone's row is
                     // left alone.
-                    if (ground[i] >= 0 && ground[i] < z.GroundRow)
+                    if (ground[i] >= 0 && ground[i] < zone.GroundRow)
                     {
-                        ground[i] = z.GroundRow;
+                        ground[i] = zone.GroundRow;
                     }
                 }
             }
@@ -148,9 +147,9 @@ namespace LastReliquary.World
             for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
             {
-                int ingGround = ground[Index(x, y, w, h)];
-                if (ingGround < 0) continue;
-                long key = ((long)ingGround << ChunkWidth) | (uint)(x / ChunkWidth);
+                int groundRow = ground[Index(x, y, w, h)];
+                if (groundRow < 0) continue;
+                long key = ((long)groundRow << ChunkWidth) | (uint)(x / ChunkWidth);
                 RectInt b;
                 if (boxes.TryGetValue(key, out b))
                 {
@@ -167,7 +166,7 @@ namespace LastReliquary.World
             var slices = new List<OccluderSlice>(boxes.Count);
             foreach (var kv in boxes)
             {
-                int ingGround = (int)(kv.Key >> ChunkWidth);
+                int groundRow = (int)(kv.Key >> ChunkWidth);
                 RectInt b = kv.Value;
                 Color32[] px = new Color32[b.width * b.height]; // transparent default
                 for (int y = b.yMin; y < b.yMax; y++)
@@ -175,7 +174,7 @@ namespace LastReliquary.World
                 {
                     int i = Index(x, y, w, h);
                     // Only pixels of this slice's ground are copied; the rest stay transparent.
-                    if (ground[i] == ingGround)
+                    if (ground[i] == groundRow)
                     {
                         // Texture rows run bottom-up, so the slice's rows are flipped.
                         int row = b.yMax - 1 - y;
@@ -190,7 +189,7 @@ namespace LastReliquary.World
                 tex.Apply(false, true);
 
                 // One whole-image sprite per slice.
-                GameObject go = new GameObject("Occluder_" + ingGround + "_" + b.xMin);
+                GameObject go = new GameObject("Occluder_" + groundRow + "_" + b.xMin);
                 go.transform.SetParent(parent, false);
                 // Eight pixels per world unit, y negated because pixel rows run down.
                 go.transform.localPosition = new Vector3(b.xMin / 8f,
@@ -199,7 +198,7 @@ namespace LastReliquary.World
                 sr.sprite = SpriteSheet.Whole(tex);
                 // Sorting order comes from the ground row, so every pixel in one slice sorts
                 // alike.
-                sr.sortingOrder = DepthSorter.OrderForGroundRow(ingGround);
+                sr.sortingOrder = DepthSorter.OrderForGroundRow(groundRow);
                 float ppu = 8f;
                 // Bottom edge is at the lowest pixel row. Example: a box at (16, 40), 16 × 24
                 // pixels, gives x 2, y −8, width 2, height 3.
@@ -227,17 +226,17 @@ namespace LastReliquary.World
                     continue;
                 }
                 string[] f = t.Split(new[] { ' ', '\t' }, System.StringSplitOptions.RemoveEmptyEntries);
-                int x0, y0, x1, y1, ing;
+                int x0, y0, x1, y1, groundRow;
                 // Fields after the fifth are ignored.
                 if (f.Length >= 5
                     && int.TryParse(f[0], out x0) && int.TryParse(f[1], out y0)
                     && int.TryParse(f[2], out x1) && int.TryParse(f[3], out y1)
-                    && int.TryParse(f[4], out ing))
+                    && int.TryParse(f[4], out groundRow))
                 {
                     zones.Add(new OverheadZone
                     {
                         Pixels = new RectInt(x0, y0, x1 - x0 + 1, y1 - y0 + 1),
-                        GroundRow = ing
+                        GroundRow = groundRow
                     });
                 }
             }
