@@ -92,10 +92,10 @@ namespace LastReliquary.World
             texture.wrapMode = TextureWrapMode.Clamp;
             pixels = new Color32[grid.Width * grid.Height];
             // Two pixels per unit matches the half-unit cells FloorMemory uses.
-            float pixels_per_unit = 2f;
+            float pixelsPerUnit = 2f;
             // A top-left pivot makes the sprite hang down from the origin, as grid rows do.
             sr.sprite = Sprite.Create(texture, new Rect(0, 0, grid.Width, grid.Height),
-                new Vector2(0f, 1f), pixels_per_unit);
+                new Vector2(0f, 1f), pixelsPerUnit);
             // Grid(0,0)'s north-west corner sits at world (0,0); the pixel map shares that layout.
             transform.position = Vector3.zero;
         }
