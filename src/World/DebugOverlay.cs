@@ -127,11 +127,11 @@ namespace LastReliquary.World
             StringBuilder map = new StringBuilder("tx,ty,open,locked,srcX,srcY,level\n");
             // A level with no art of its own is read against the Crypt set.
             CryptSource art = CryptSource.Load(level.Art ?? ZoneArt.Crypt);
-            CryptSource st = CryptSource.Load();
+            CryptSource crypt = CryptSource.Load();
             // A source index at or above this value is read from the bank given by the
             // parameterless Load, after subtracting the value. A negative index means there is no
             // source tile.
-            const int stTileRef = 16777216;
+            const int cryptTileRef = 16777216;
             for (int y = 0; y < level.TilesH; y++)
             {
                 for (int x = 0; x < level.TilesW; x++)
@@ -143,8 +143,8 @@ namespace LastReliquary.World
                     grid.Append(locked ? (level.Open[i] ? 'o' : 'L')
                         : level.Open[i] ? '.' : level.SourceTiles[i] >= 0 ? '#' : ' ');
                     int src = level.SourceTiles[i];
-                    CryptSource bank = src >= stTileRef ? st : art;
-                    if (src >= stTileRef) src -= stTileRef;
+                    CryptSource bank = src >= cryptTileRef ? crypt : art;
+                    if (src >= cryptTileRef) src -= cryptTileRef;
                     // Tiles with no source, or whose bank is null, get no CSV row. Column and row
                     // come from the bank's width: with 16 tiles across, index 37 is column 5, row
                     // 2.
@@ -390,7 +390,7 @@ namespace LastReliquary.World
                 transform.position = Vector3.zero;
             }
 
-            Color32[] px = new Color32[w * h];
+            Color32[] pixels = new Color32[w * h];
             Vector2Int start = grid.PlayerStart;
 
             for (int y = 0; y < grid.Height; y++)
@@ -398,28 +398,28 @@ namespace LastReliquary.World
                 {
                     Color32 cell = CellColor(grid, x, y, start);
                     for (int py = 0; py < PixelsPerCell; py++)
-                        for (int px_ = 0; px_ < PixelsPerCell; px_++)
+                        for (int px = 0; px < PixelsPerCell; px++)
                         {
                             Color32 p = cell;
                             // Each cell draws only its left and top line; the right and bottom
                             // lines come from its neighbours. So the last column and row have no
                             // closing line.
-                            bool edge = px_ == 0 || py == 0;
+                            bool edge = px == 0 || py == 0;
                             if (edge)
                             {
                                 // Every second line is darker: two cells make one tile.
-                                bool tile = (px_ == 0 && x % 2 == 0) || (py == 0 && y % 2 == 0);
+                                bool tile = (px == 0 && x % 2 == 0) || (py == 0 && y % 2 == 0);
                                 p = Blend(cell, tile ? TileLine : CellLine);
                             }
-                            int gx = x * PixelsPerCell + px_;
+                            int gx = x * PixelsPerCell + px;
                             int gy = y * PixelsPerCell + py;
                             // Flipped as in the dump, so grid row 0 becomes the texture's top row,
                             // matching the top-left pivot.
-                            px[(h - 1 - gy) * w + gx] = p;
+                            pixels[(h - 1 - gy) * w + gx] = p;
                         }
                 }
 
-            texture.SetPixels32(px);
+            texture.SetPixels32(pixels);
             // No mipmaps, and the texture stays readable so the next rebuild can write into it
             // again.
             texture.Apply(false, false);
