@@ -148,7 +148,7 @@ namespace LastReliquary.World
             Grid = new WalkGrid(walk != null ? walk.text : "P");
             // Walk cells are 4 pixels, which is half a unit each. This is replaced below by the
             // picture size when the picture exists.
-            Size = new Vector2(Grid.Width, Grid.Height) * 0.5f;
+            Size = new Vector2(Grid.Width, Grid.Height) * WalkGrid.CellSize;
             RoomCount = 6;
             if (Texture != null)
             {

@@ -124,9 +124,9 @@ namespace LastReliquary.World
             Vector2Int cell = grid.WorldToCell(feet);
             // The view in cells; the flood never leaves it.
             RectInt bounds = new RectInt(
-                Mathf.FloorToInt(view.xMin / 0.5f), Mathf.FloorToInt(-view.yMax / 0.5f), 0, 0);
-            bounds.xMax = Mathf.CeilToInt(view.xMax / 0.5f);
-            bounds.yMax = Mathf.CeilToInt(-view.yMin / 0.5f);
+                Mathf.FloorToInt(view.xMin / WalkGrid.CellSize), Mathf.FloorToInt(-view.yMax / WalkGrid.CellSize), 0, 0);
+            bounds.xMax = Mathf.CeilToInt(view.xMax / WalkGrid.CellSize);
+            bounds.yMax = Mathf.CeilToInt(-view.yMin / WalkGrid.CellSize);
             if (cell == lastCell && bounds.Equals(lastView))
             {
                 return;
