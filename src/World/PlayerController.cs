@@ -111,7 +111,7 @@ namespace LastReliquary.World
                 // Dodge travel is 12 units per second times the dodge's own scale, with no
                 // Time.deltaTime and no equipment speed bonus. Returning here skips walking and
                 // footsteps while dodging.
-                Move(dodge.Direction * (Speed + 7f) * dodgeScale);
+                Move(dodge.Direction * MapDodge.Speed * dodgeScale);
                 return;
             }
             if (input.sqrMagnitude < 0.01f)
