@@ -83,7 +83,7 @@ namespace LastReliquary.World
 
             if (Zones.IsBossFloor(zone))
             {
-                Vector2 bossAt = NearestFloor((Vector2)grid.ExitCenter() + Vector2.down * BossDistanceBelowStairs);
+                Vector2 bossAt = NearestFloor(grid.ExitCenter() + Vector2.down * BossDistanceBelowStairs);
                 boss = MobController.Create(transform, pools.Boss, bossAt, grid, player);
                 Register(boss);
             }
