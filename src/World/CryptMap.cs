@@ -414,9 +414,9 @@ namespace LastReliquary.World
             var topDown = new Color32[Width * Height];
             foreach (var layer in layers)
             {
-                var below = TopDown(Resources.Load<Texture2D>(LayerPath + layer));
+                var upper = TopDown(Resources.Load<Texture2D>(LayerPath + layer));
                 for (int i = 0; i < topDown.Length; i++)
-                    if (below[i].a > 0) topDown[i] = Over(below[i], topDown[i]);
+                    if (upper[i].a > 0) topDown[i] = Over(upper[i], topDown[i]);
             }
             return topDown;
         }
