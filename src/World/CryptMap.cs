@@ -602,11 +602,10 @@ namespace LastReliquary.World
         {
             foreach (var zone in Zones)
             {
-                const int tile = 8;
                 // xMax is exclusive, hence the -1. A zone from x 16 to 40 covers tile columns 2 to
                 // 4. Rows run from the zone top to the row just above its ground row.
-                int col0 = zone.Pixels.xMin / tile, col1 = (zone.Pixels.xMax - 1) / tile;
-                int row0 = zone.Pixels.yMin / tile, row1 = (zone.GroundRow - 1) / tile;
+                int col0 = zone.Pixels.xMin / Tile, col1 = (zone.Pixels.xMax - 1) / Tile;
+                int row0 = zone.Pixels.yMin / Tile, row1 = (zone.GroundRow - 1) / Tile;
                 if (tx >= col0 && tx <= col1 && ty >= row0 && ty <= row1) return true;
             }
             return false;
