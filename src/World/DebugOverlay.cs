@@ -123,8 +123,8 @@ namespace LastReliquary.World
 
             File.WriteAllText(Path.Combine(dir, "walk.txt"), level.WalkText);
 
-            StringBuilder grid = new StringBuilder();
-            StringBuilder map = new StringBuilder("tx,ty,open,locked,srcX,srcY,level\n");
+            StringBuilder layout = new StringBuilder();
+            StringBuilder sources = new StringBuilder("tx,ty,open,locked,srcX,srcY,level\n");
             // A level with no art of its own is read against the Crypt set.
             CryptSource art = CryptSource.Load(level.Art ?? ZoneArt.Crypt);
             CryptSource crypt = CryptSource.Load();
@@ -140,7 +140,7 @@ namespace LastReliquary.World
                     bool locked = level.LockedTiles.Contains(i);
                     // Layout key: 'o' is locked and open, 'L' is locked and shut, '.' is open, '#'
                     // is shut with a source tile, and a space has no tile.
-                    grid.Append(locked ? (level.Open[i] ? 'o' : 'L')
+                    layout.Append(locked ? (level.Open[i] ? 'o' : 'L')
                         : level.Open[i] ? '.' : level.SourceTiles[i] >= 0 ? '#' : ' ');
                     int src = level.SourceTiles[i];
                     CryptSource bank = src >= cryptTileRef ? crypt : art;
@@ -149,15 +149,15 @@ namespace LastReliquary.World
                     // come from the bank's width: with 16 tiles across, index 37 is column 5, row
                     // 2.
                     if (src >= 0 && bank != null)
-                        map.Append(x).Append(',').Append(y).Append(',').Append(level.Open[i] ? 1 : 0)
+                        sources.Append(x).Append(',').Append(y).Append(',').Append(level.Open[i] ? 1 : 0)
                             .Append(',').Append(locked ? 1 : 0).Append(',').Append(src % bank.TilesW)
                             .Append(',').Append(src / bank.TilesW).Append(',').Append(level.MatchLevels[i]).Append('\n');
                 }
-                grid.Append('\n');
+                layout.Append('\n');
             }
 
-            File.WriteAllText(Path.Combine(dir, "layout.txt"), grid.ToString());
-            File.WriteAllText(Path.Combine(dir, "sources.csv"), map.ToString());
+            File.WriteAllText(Path.Combine(dir, "layout.txt"), layout.ToString());
+            File.WriteAllText(Path.Combine(dir, "sources.csv"), sources.ToString());
 
             Vector2Int heroCell = game.Map.Grid.WorldToCell(game.Player.Feet);
             // Two cells make one tile, so cell (7,9) lies in tile (3,4).
