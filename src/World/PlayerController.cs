@@ -103,15 +103,15 @@ namespace LastReliquary.World
             if (InputReader.Pressed(KeyCode.Space) &&
                 dodge.TryStart(gm.Hero.classId, input.sqrMagnitude > 0.01f ? input : lastMove))
                 AudioManager.Play(Sfx.Flee);
-            float dodgeScale = dodge.Step(Time.deltaTime);
-            if (dodgeScale > 0f)
+            float dodgeSeconds = dodge.Step(Time.deltaTime);
+            if (dodgeSeconds > 0f)
             {
                 FaceMovement(dodge.Direction);
                 anim.Play(AnimKind.Walk, true);
-                // Dodge travel is 12 units per second times the dodge's own scale, with no
+                // Dodge travel is 12 units per second times the seconds dodged this frame, with no
                 // Time.deltaTime and no equipment speed bonus. Returning here skips walking and
                 // footsteps while dodging.
-                Move(dodge.Direction * MapDodge.Speed * dodgeScale);
+                Move(dodge.Direction * MapDodge.Speed * dodgeSeconds);
                 return;
             }
             if (input.sqrMagnitude < 0.01f)
