@@ -120,7 +120,7 @@ namespace LastReliquary.UI
             }
             else
             {
-                float k = (t - InSeconds - HoldSeconds) / 0.9f;
+                float k = (t - InSeconds - HoldSeconds) / OutSeconds;
                 darkness = 1f - k * k; // accelerating, the world rushing past
                 ring = 0.35f * (1f - k);
                 textAlpha = 1f - k;
@@ -154,14 +154,14 @@ namespace LastReliquary.UI
             GUI.color = prevColor;
             if (textAlpha > 0f)
             {
-                Color title4 = GuiKit.Gold;
-                title4.a = textAlpha;
-                Color sub4 = GuiKit.Muted;
-                sub4.a = textAlpha;
-                GuiKit.Shadowed(new Rect(0f, guiH / 2f - 34f, guiW, 44f), title, GuiKit.Title, title4);
+                Color titleColor = GuiKit.Gold;
+                titleColor.a = textAlpha;
+                Color subtitleColor = GuiKit.Muted;
+                subtitleColor.a = textAlpha;
+                GuiKit.Shadowed(new Rect(0f, guiH / 2f - 34f, guiW, 44f), title, GuiKit.Title, titleColor);
                 if (!string.IsNullOrEmpty(subtitle))
                 {
-                    GuiKit.Shadowed(new Rect(0f, guiH / 2f + 14f, guiW, 22f), subtitle, GuiKit.LabelCenter, sub4);
+                    GuiKit.Shadowed(new Rect(0f, guiH / 2f + 14f, guiW, 22f), subtitle, GuiKit.LabelCenter, subtitleColor);
                 }
             }
         }
