@@ -203,44 +203,44 @@ namespace LastReliquary.UI
             Item shown = hovered ?? selected;
             GuiKit.Fill(area, new Color(0f, 0f, 0f, 0.22f));
 
-            var d = new Rect(area.x + 8f, area.y + 6f, area.width - Pad, area.height - 12f);
+            var inner = new Rect(area.x + 8f, area.y + 6f, area.width - Pad, area.height - 12f);
 
             if (shown == null)
             {
-                GUI.Label(d, "<color=" + MutedHex + ">Hover over a ware.\n\nGreen arrows: wearing it would raise your damage or health overall. Red: it would lower them.</color>", GuiKit.Small);
+                GUI.Label(inner, "<color=" + MutedHex + ">Hover over a ware.\n\nGreen arrows: wearing it would raise your damage or health overall. Red: it would lower them.</color>", GuiKit.Small);
                 return;
             }
 
-            float y = d.y;
-            y = InventoryPanel.Text(d, y, RarityColors.Tint(shown.name, shown.rarity), GuiKit.Label);
-            y = InventoryPanel.Text(d, y, "<color=" + MutedHex + ">" + InventoryPanel.BaseLine(shown) + "  ·  item level " + shown.ilvl + "</color>", GuiKit.Small);
-            y = InventoryPanel.Text(d, y, "<color=#fbbf24>Price: " + TownVendors.Price(shown) + " gold</color>", GuiKit.Small);
+            float y = inner.y;
+            y = InventoryPanel.Text(inner, y, RarityColors.Tint(shown.name, shown.rarity), GuiKit.Label);
+            y = InventoryPanel.Text(inner, y, "<color=" + MutedHex + ">" + InventoryPanel.BaseLine(shown) + "  ·  item level " + shown.ilvl + "</color>", GuiKit.Small);
+            y = InventoryPanel.Text(inner, y, "<color=#fbbf24>Price: " + TownVendors.Price(shown) + " gold</color>", GuiKit.Small);
             y += 4f;
 
             // Every line of the ware rather than only its sharpest one.
-            y = InventoryPanel.BaseLines(d, y, shown);
+            y = InventoryPanel.BaseLines(inner, y, shown);
             foreach (Affix a in shown.affixes)
             {
-                y = InventoryPanel.Text(d, y, InventoryPanel.AffixLine(a), GuiKit.Small);
+                y = InventoryPanel.Text(inner, y, InventoryPanel.AffixLine(a), GuiKit.Small);
             }
 
             Item worn = hero.EquippedIn(shown.slot);
             y += 8f;
             if (worn == null)
             {
-                y = InventoryPanel.Text(d, y, "<color=" + BetterHex + ">Your " + shown.slot + " slot is empty.</color>", GuiKit.Small);
+                y = InventoryPanel.Text(inner, y, "<color=" + BetterHex + ">Your " + shown.slot + " slot is empty.</color>", GuiKit.Small);
             }
             else
             {
-                y = InventoryPanel.Text(d, y, "Compared with " + RarityColors.Tint(worn.name, worn.rarity) + ":", GuiKit.Small);
+                y = InventoryPanel.Text(inner, y, "Compared with " + RarityColors.Tint(worn.name, worn.rarity) + ":", GuiKit.Small);
                 sb.Length = 0;
                 InventoryPanel.AffixDiff(shown, worn, sb);
-                y = InventoryPanel.Text(d, y, sb.Length > 0 ? sb.ToString() : "<color=" + MutedHex + ">Same affixes.</color>", GuiKit.Small);
+                y = InventoryPanel.Text(inner, y, sb.Length > 0 ? sb.ToString() : "<color=" + MutedHex + ">Same affixes.</color>", GuiKit.Small);
             }
 
             y += 6f;
-            y = InventoryPanel.Text(d, y, "If equipped:", GuiKit.Small);
-            y = InventoryPanel.Text(d, y, InventoryPanel.StatDiff(hero.Derive(game.Zone), InventoryPanel.DeriveWith(hero, shown, game.Zone)), GuiKit.Small);
+            y = InventoryPanel.Text(inner, y, "If equipped:", GuiKit.Small);
+            y = InventoryPanel.Text(inner, y, InventoryPanel.StatDiff(hero.Derive(game.Zone), InventoryPanel.DeriveWith(hero, shown, game.Zone)), GuiKit.Small);
 
             if (shown != selected)
             {
@@ -250,9 +250,9 @@ namespace LastReliquary.UI
             int cost = TownVendors.Price(shown);
             // The Buy button sits at the bottom of the pane unless the text runs past it. In that
             // case it goes 8 px below the text.
-            float by = Mathf.Max(y + 8f, d.yMax - 30f);
+            float by = Mathf.Max(y + 8f, inner.yMax - 30f);
             GUI.enabled = hero.gold >= cost;
-            if (GUI.Button(new Rect(d.x, by, 150f, 26f), "Buy (" + cost + "g)", GuiKit.Button))
+            if (GUI.Button(new Rect(inner.x, by, 150f, 26f), "Buy (" + cost + "g)", GuiKit.Button))
             {
                 game.BuyFromVendor(shown);
             }
