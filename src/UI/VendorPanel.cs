@@ -285,13 +285,13 @@ namespace LastReliquary.UI
                 GUI.Label(new Rect(band.x + 10f, band.y + 6f, band.width - 260f, 20f),
                     "<b>" + def.Name + "</b>  <color=" + MutedHex + ">[key " + (key + 5) + " in battle]</color>", GuiKit.Label);
                 GUI.Label(new Rect(band.x + 10f, band.y + 28f, band.width - 260f, 36f),
-                    def.Description + "\n<color=" + MutedHex + ">Carrying " + carried + " / " + 10 + "</color>", GuiKit.Small);
+                    def.Description + "\n<color=" + MutedHex + ">Carrying " + carried + " / " + Consumables.MaxCarried + "</color>", GuiKit.Small);
 
                 GuiKit.Shadowed(new Rect(band.xMax - 250f, band.y + 8f, 80f, 20f), price + "g", GuiKit.LabelRight,
                     hero.gold >= price ? GuiKit.Gold : new Color(0.7f, 0.4f, 0.4f));
 
                 // The carry limit of 10 is the same as the one printed in the "Carrying" line.
-                bool room = carried < 10;
+                bool room = carried < Consumables.MaxCarried;
                 GUI.enabled = room && hero.gold >= price;
                 if (GUI.Button(new Rect(band.xMax - 160f, band.y + 6f, 70f, 26f), "Buy", GuiKit.Button))
                 {
