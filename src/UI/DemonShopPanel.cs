@@ -102,11 +102,11 @@ namespace LastReliquary.UI
                     // Unscaled time keeps the demon animating while the game's time scale is 0.
                     // The 0.05 floor guards a zero or negative FrameDuration. Example: at 2.3 s
                     // with 0.1 s frames and 8 frames, 23 % 8 picks frame 7.
-                    int f = (int)(Time.unscaledTime / Mathf.Max(0.05f, clip.FrameDuration))
+                    int frame = (int)(Time.unscaledTime / Mathf.Max(0.05f, clip.FrameDuration))
                             % frames.Length;
                     GuiKit.Fill(new Rect(area.x, area.y, PortraitSize, PortraitSize),
                         new Color(0.25f, 0.04f, 0.02f, 0.5f));
-                    GuiKit.DrawSprite(new Rect(area.x, area.y, PortraitSize, PortraitSize), frames[f]);
+                    GuiKit.DrawSprite(new Rect(area.x, area.y, PortraitSize, PortraitSize), frames[frame]);
                 }
             }
             float y = area.y + PortraitSize + 8f;
@@ -171,15 +171,15 @@ namespace LastReliquary.UI
             // Sampled before BeginScrollView, while the mouse is still in panel coordinates.
             // Inside the view, a pointer above or below the viewport maps onto hidden cells. This
             // flag keeps those cells from hovering or taking clicks.
-            bool wheelHere = viewport.Contains(Event.current.mousePosition);
+            bool pointerInView = viewport.Contains(Event.current.mousePosition);
             bagScroll = GUI.BeginScrollView(viewport, bagScroll, content);
             for (int i = 0; i < items.Count; i++)
             {
                 Item it = items[i];
                 var cell = new Rect((i % columns) * (Cell + Gap),
                                     (i / columns) * (Cell + Gap), Cell, Cell);
-                DrawCell(cell, it, 0, wheelHere);
-                if (!wheelHere) continue;
+                DrawCell(cell, it, 0, pointerInView);
+                if (!pointerInView) continue;
                 if (Clicked(cell, it, false) == 2) game.SellToDemon(it);
             }
             // Inside the scroll view, so these coordinates are content-relative.
@@ -191,7 +191,7 @@ namespace LastReliquary.UI
 
         private void DrawCell(Rect r, Item it, int verdict, bool hoverable = true)
         {
-            bool mine = it == selected;
+            bool picked = it == selected;
             // Slot, tint and outline paint only on Repaint. The icon and the hover test run on
             // every pass.
             if (Event.current.type == EventType.Repaint)
@@ -202,8 +202,8 @@ namespace LastReliquary.UI
                 GuiKit.Fill(new Rect(r.x + 3f, r.y + 3f, r.width - 6f, r.height - 6f),
                     new Color(c.r, c.g, c.b, 0.16f));
                 InventoryPanel.Outline(r,
-                    mine ? Color.white : new Color(c.r, c.g, c.b, 0.85f),
-                    mine ? 2f : 1f);
+                    picked ? Color.white : new Color(c.r, c.g, c.b, 0.85f),
+                    picked ? 2f : 1f);
             }
             // Snaps the icon to a multiple of 8 so pixel art scales by whole steps. Example: a 44
             // cell gives floor(36 / 8) * 8 = 32.
