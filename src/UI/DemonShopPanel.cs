@@ -269,7 +269,7 @@ namespace LastReliquary.UI
             y += 8f;
             if (worn == null)
                 y = InventoryPanel.Text(inner, y,
-                    "<color=#74e680>Your " + it.slot + " slot is empty.</color>", GuiKit.Small);
+                    "<color=" + BetterHex + ">Your " + it.slot + " slot is empty.</color>", GuiKit.Small);
             else
             {
                 y = InventoryPanel.Text(inner, y, "Compared with " + RarityColors.Tint(worn.name, worn.rarity) + ":", GuiKit.Small);
