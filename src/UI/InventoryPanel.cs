@@ -126,8 +126,7 @@ namespace LastReliquary.UI
                 }
 
                 // A double-click on a worn item takes it off; a single click only selects it.
-                int action = Clicked(r, item);
-                if (action == 2)
+                if (Clicked(r, item) == 2)
                 {
                     hero.Unequip(slot);
                     AudioManager.Play(Sfx.Equip, 0.9f);
@@ -196,16 +195,16 @@ namespace LastReliquary.UI
                 // Same weighting as Verdict: relative power counts fully, health at 0.6, armor at
                 // 0.2; keep the two in step. Armor gets +1 so a hero with no armor still sees a
                 // gain.
-                float pw = Rel(Power(d), Power(basis)) + Rel(d.MaxHp, basis.MaxHp) * 0.6f
+                float power = Rel(Power(d), Power(basis)) + Rel(d.MaxHp, basis.MaxHp) * 0.6f
                     + Rel(d.Armor + 1f, basis.Armor + 1f) * 0.2f;
                 // The ±0.001 band keeps tiny float differences from showing an arrow.
-                verdicts[c] = pw > 0.001f ? 1 : pw < -0.001f ? -1 : 0;
+                verdicts[c] = power > 0.001f ? 1 : power < -0.001f ? -1 : 0;
             }
         }
 
         void DrawCell(Rect r, Slot slot, Item item, int verdict)
         {
-            bool isBest = item != null && item == selected;
+            bool picked = item != null && item == selected;
 
             if (Event.current.type == EventType.Repaint)
             {
@@ -217,7 +216,7 @@ namespace LastReliquary.UI
                 {
                     Color rc = RarityColors.Get(item.rarity);
                     GuiKit.Fill(new Rect(r.x + 3f, r.y + 3f, r.width - 6f, r.height - 6f), new Color(rc.r, rc.g, rc.b, 0.16f));
-                    Outline(r, isBest ? Color.white : new Color(rc.r, rc.g, rc.b, 0.85f), isBest ? 2f : 1f);
+                    Outline(r, picked ? Color.white : new Color(rc.r, rc.g, rc.b, 0.85f), picked ? 2f : 1f);
                 }
             }
 
@@ -440,12 +439,12 @@ namespace LastReliquary.UI
         {
             // Compares the formatted text, so changes that round away are not listed: 12.3 and
             // 12.4 both read "12".
-            string a = now.ToString(format), b = then.ToString(format);
-            if (a == b) return;
+            string nowText = now.ToString(format), thenText = then.ToString(format);
+            if (nowText == thenText) return;
             // Every listed stat counts a higher value as better.
             string colour = then > now ? BetterHex : WorseHex;
             if (into.Length > 0) into.Append('\n');
-            into.Append(label).Append("  ").Append(a).Append(" > <color=").Append(colour).Append('>').Append(b).Append("</color>");
+            into.Append(label).Append("  ").Append(nowText).Append(" > <color=").Append(colour).Append('>').Append(thenText).Append("</color>");
         }
 
         DerivedStats DeriveWith(Hero hero, Item candidate)
