@@ -110,7 +110,7 @@ namespace LastReliquary.UI
             GUI.Label(new Rect(area.x, area.y, area.width + Cell, 20f), "Equipped", GuiKit.Small);
             // Ten slots in two columns and five rows, by Slot value; slot s goes to column s % 2
             // and row s / 2.
-            for (int s = 0; s < 10; s++)
+            for (int s = 0; s < Item.SlotCount; s++)
             {
                 Slot slot = (Slot)s;
                 Rect r = new Rect(area.x + (s % 2) * (Cell + Gap), area.y + 20f + (s / 2) * (Cell + Gap), Cell, Cell);
