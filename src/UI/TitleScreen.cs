@@ -55,8 +55,8 @@ namespace LastReliquary.UI
         /// <summary>
         /// A null summary means the slot is empty; slotNames holds "?" until a save is read.
         /// </summary>
-        private readonly string[] summaries = new string[3];
-        private readonly string[] slotNames = new string[3];
+        private readonly string[] summaries = new string[SaveSystem.SlotCount];
+        private readonly string[] slotNames = new string[SaveSystem.SlotCount];
         /// <summary>
         /// -1 means no slot chosen.
         /// </summary>
@@ -76,7 +76,7 @@ namespace LastReliquary.UI
         /// Non-null while a server request runs; it disables input and is shown above the notice.
         /// </summary>
         private string busy;
-        private readonly string[] occupiedBy = new string[3];
+        private readonly string[] occupiedBy = new string[SaveSystem.SlotCount];
         private readonly bool[] beyondDemo = new bool[3];
         private bool wasEnding;
 
@@ -304,7 +304,7 @@ namespace LastReliquary.UI
             float rowWidth = 3f * SlotWidth + 2f * SlotGap;
             float x0 = w * 0.5f - rowWidth * 0.5f;
             float step = SlotWidth + SlotGap;
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < SaveSystem.SlotCount; slot++)
             {
                 var row = new Rect(x0 + slot * step, top, SlotWidth, SlotHeight);
                 DrawSlotCard(row, slot, selected: !forNewGame && slot == chosenSlot);
@@ -370,7 +370,7 @@ namespace LastReliquary.UI
                 Go(MenuScreen.Main);
 
             bool empty = true;
-            for (int slot = 0; slot < 3; slot++) if (summaries[slot] != null) empty = false;
+            for (int slot = 0; slot < SaveSystem.SlotCount; slot++) if (summaries[slot] != null) empty = false;
             if (!forNewGame && empty)
                 GuiKit.Shadowed(new Rect(0f, y + 44f, w, 20f),
                     "No saved runs " + (online ? "online" : "on this computer") + " yet. Start one with New game.",
@@ -486,7 +486,7 @@ namespace LastReliquary.UI
         private void ReadSummaries()
         {
             summariesFresh = true;
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < SaveSystem.SlotCount; slot++)
             {
                 // Every slot is reset before reading, so values from the other tab or an older
                 // list never linger.
