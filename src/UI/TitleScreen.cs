@@ -306,12 +306,12 @@ namespace LastReliquary.UI
             float step = SlotWidth + SlotGap;
             for (int slot = 0; slot < SaveSystem.SlotCount; slot++)
             {
-                var row = new Rect(x0 + slot * step, top, SlotWidth, SlotHeight);
-                DrawSlotCard(row, slot, selected: !forNewGame && slot == chosenSlot);
+                var card = new Rect(x0 + slot * step, top, SlotWidth, SlotHeight);
+                DrawSlotCard(card, slot, selected: !forNewGame && slot == chosenSlot);
                 bool used = summaries[slot] != null;
                 // An invisible button over the whole card makes it clickable; it comes after the
                 // card so the card is drawn underneath.
-                if (GUI.Button(row, GUIContent.none, GUIStyle.none))
+                if (GUI.Button(card, GUIContent.none, GUIStyle.none))
                 {
                     AudioManager.Play(Sfx.UiClick, 1f);
                     if (forNewGame)
@@ -334,8 +334,8 @@ namespace LastReliquary.UI
             // can empty it.
             if (!forNewGame && chosenSlot >= 0 && summaries[chosenSlot] != null)
             {
-                float rowX = x0 + chosenSlot * step + SlotWidth * 0.5f;
-                if (GUI.Button(new Rect(rowX - 96f, y, 92f, TabHeight + 6f), "Load", GuiKit.Button))
+                float cardCenterX = x0 + chosenSlot * step + SlotWidth * 0.5f;
+                if (GUI.Button(new Rect(cardCenterX - 96f, y, 92f, TabHeight + 6f), "Load", GuiKit.Button))
                 {
                     AudioManager.Play(Sfx.UiClick, 1f);
                     // Demo limits are checked before either a local or an online load is
@@ -347,7 +347,7 @@ namespace LastReliquary.UI
                     else if (!game.LoadGame(chosenSlot))
                         notice = "This save could not be read.";
                 }
-                if (GUI.Button(new Rect(rowX + 4f, y, 92f, TabHeight + 6f), "Delete", GuiKit.Button))
+                if (GUI.Button(new Rect(cardCenterX + 4f, y, 92f, TabHeight + 6f), "Delete", GuiKit.Button))
                 {
                     AudioManager.Play(Sfx.UiClick, 1f);
                     // Copied so the delete acts on the slot shown in the prompt, even if
