@@ -65,8 +65,7 @@ namespace LastReliquary.UI
             GuiKit.Panel(panel);
 
             float top = panel.y + Pad, bottom = panel.yMax - 48f;
-            float demonHeight = bottom - top;
-            DrawDemon(new Rect(panel.x + Pad, top, 180f, demonHeight), hero);
+            DrawDemon(new Rect(panel.x + Pad, top, 180f, bottom - top), hero);
 
             float leftX = panel.x + Pad + 196f, colWidth = 316f;
             DrawWares(new Rect(leftX, top, colWidth, 156f), shop, hero);
